@@ -1,0 +1,106 @@
+using IxlaVo.AspNetCore.Extensions.Localization;
+using IxlaVo.AspNetCore.Services.Localizer;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.Localization;
+using Microsoft.Extensions.Options;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+namespace IxlaVo.AspNetCore.Extensions.Localization
+{
+    /// <summary>
+    /// Looks up interface strings for CultureInfo.CurrentCulture in the database and caches each
+    /// lookup for 30 days.
+    /// </summary>
+    public class DbStringLocalizer : IStringLocalizer
+    {
+        private readonly LocalizationDbContext _db;
+        private readonly IMemoryCache _cache;
+
+        public DbStringLocalizer(
+            LocalizationDbContext db,
+            IMemoryCache cache)
+        {
+            _db = db;
+            _cache = cache;
+        }
+
+        public LocalizedString this[string name]
+        {
+            get
+            {
+                var value = GetString(name);
+                // A missing key returns the key itself, with ResourceNotFound set.
+                return new LocalizedString(name, value ?? name, value == null);
+            }
+        }
+
+        public LocalizedString this[string name, params object[] arguments]
+        {
+            get
+            {
+                var value = GetString(name);
+                // Without a translation, the key itself is the format string, so braces in a key
+                // must form a valid format.
+                var actualValue = string.Format(value ?? name, arguments);
+                return new LocalizedString(name, actualValue, value == null);
+            }
+        }
+
+        public IStringLocalizer WithCulture(CultureInfo culture)
+        {
+            CultureInfo.DefaultThreadCurrentCulture = culture;
+            return new DbStringLocalizer(_db, _cache);
+        }
+
+        public IEnumerable<LocalizedString> GetAllStrings(bool includeAncestorCultures)
+        {
+            if (_cache == null) return ReadAllStrings(includeAncestorCultures);
+            
+            var key = $"localization-{includeAncestorCultures.ToString().ToLower()}";
+
+            IEnumerable<LocalizedString> localizations = null;
+            if (!_cache.TryGetValue(key, out localizations))
+            {
+                localizations = ReadAllStrings(includeAncestorCultures);
+
+                if (_cache != null)
+                    _cache.Set(key, localizations, new MemoryCacheEntryOptions().SetAbsoluteExpiration(TimeSpan.FromDays(30)));
+            }
+            return localizations ?? new List<LocalizedString>();            
+        }
+
+        private IEnumerable<LocalizedString> ReadAllStrings(bool includeAncestorCultures)
+        {
+            // This is a deferred query, so it runs each time the result is enumerated.
+            var result = _db.Resources.Include(r => r.Culture).Where(r => r.Culture.Name == CultureInfo.CurrentCulture.Name)
+                            .Select(r => new LocalizedString(r.Key, r.Value));
+            return result;
+        }
+
+        private string GetString(string name)
+        {
+            if (_cache == null) return ReadString(name);
+
+            // The culture name is part of the key so cultures don't collide. A null result is
+            // cached too, so a translation added later stays missing until the entry expires.
+            var cultureKey = $"{CultureInfo.CurrentCulture.Name}.{name}";
+            if (!_cache.TryGetValue($"localization.{cultureKey}", out string value))
+            {
+                value = ReadString(name);
+                _cache.Set($"localization.{cultureKey}", value, new MemoryCacheEntryOptions().SetAbsoluteExpiration(TimeSpan.FromDays(30)));
+            }
+            return value;
+        }
+
+        private string ReadString(string name)
+        {
+            var value = _db.Resources.Include(r => r.Culture)
+                .Where(r => r.Culture.Name == CultureInfo.CurrentCulture.Name && r.Key == name).FirstOrDefault()?.Value;
+            return value;
+        }
+    }
+}
