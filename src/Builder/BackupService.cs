@@ -1,5 +1,4 @@
 using IxlaVo.AspNetCore.Services.Backup;
-using IxlaVo.AspNetCore.Services.Log;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 

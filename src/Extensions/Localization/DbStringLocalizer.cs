@@ -1,5 +1,4 @@
 using IxlaVo.AspNetCore.Extensions.Localization;
-using IxlaVo.AspNetCore.Services.Localizer;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Localization;

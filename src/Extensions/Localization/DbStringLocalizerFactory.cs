@@ -1,4 +1,3 @@
-using IxlaVo.AspNetCore.Services.Localizer;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Configuration;

@@ -1,4 +1,5 @@
 using IxlaVo.AspNetCore.Configurations;
+using IxlaVo.AspNetCore.Extensions;
 using IxlaVo.AspNetCore.Services.KeyValue;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;

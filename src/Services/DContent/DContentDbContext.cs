@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using IxlaVo.AspNetCore.Models;
 using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json;
 
 namespace IxlaVo.AspNetCore.Services.DContent
 {
@@ -49,5 +52,13 @@ namespace IxlaVo.AspNetCore.Services.DContent
         /// </summary>
         public DbSet<ContentInCategory> ContentInCategories { get; set; }
         #endregion
+
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            // Titles is one JSON text column.
+            modelBuilder.Entity<Category>().Property(x => x.Titles).HasConversion(
+                v => JsonConvert.SerializeObject(v.Object),
+                v => new JsonObject<IEnumerable<LocalizedValue>>(JsonConvert.DeserializeObject<IEnumerable<LocalizedValue>>(v)));
+        }
     }
 }

@@ -13,6 +13,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.ComponentModel.DataAnnotations;
+using IxlaVo.AspNetCore.Thread;
 
 namespace IxlaVo.AspNetCore.Services.Images
 {
@@ -170,8 +171,8 @@ namespace IxlaVo.AspNetCore.Services.Images
                 {
                     // Height keeps the aspect ratio with integer division, for example 1600x900 at
                     // width 800 gives 800x450.
-                    newHeight = (newImage.Height * sz) / newImage.Width;
-                    newImage.Resize(sz, newHeight);
+                    newHeight = (uint)((newImage.Height * sz) / newImage.Width);
+                    newImage.Resize((uint)sz, newHeight);
                 }
                 newImage.Write(filename);
             }

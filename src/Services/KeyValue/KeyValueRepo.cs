@@ -9,7 +9,7 @@ namespace IxlaVo.AspNetCore.Services.KeyValue
         readonly KeyValueDbContext _db;
         readonly IMemoryCache _cache;
 
-        public KeyValueRepo(KeyValueDbContext db, IMemoryCache cache)
+        public KeyValueRepo(KeyValueDbContext db, IMemoryCache cache = null)
         {
             _db = db;
             _cache = cache;
@@ -20,7 +20,7 @@ namespace IxlaVo.AspNetCore.Services.KeyValue
             var e = _db.KeyValues.FirstOrDefault(x => x.Key == key);
             if (e == null)
             {
-                e = new Models.KeyValue { Key = key, Value = JsonConvert.SerializeObject(value) };
+                e = new KeyValue { Key = key, Value = JsonConvert.SerializeObject(value) };
                 _db.Add(e);
             }
             else
@@ -35,7 +35,7 @@ namespace IxlaVo.AspNetCore.Services.KeyValue
             _db.SaveChanges();
         }
 
-        public IQueryable<Models.KeyValue> GetAll()
+        public IQueryable<KeyValue> GetAll()
         {
             return _db.KeyValues;
         }

@@ -19,7 +19,7 @@ namespace IxlaVo.AspNetCore.Services.Localizer
         private readonly Settings _settings;
         private readonly LocalizationDbContext _db;
         private readonly IHttpContextAccessor _httpContext;
-        private readonly IMemoryCache _memoryCache;     
+        private readonly Microsoft.Extensions.Caching.Memory.IMemoryCache _memoryCache;     
 		
         /// <summary>
         /// Two-letter code of the request culture, lowercased, e.g. "de-CH" gives "de". Needs a
@@ -28,7 +28,7 @@ namespace IxlaVo.AspNetCore.Services.Localizer
         private string Lang => _httpContext.HttpContext.Features.Get<Microsoft.AspNetCore.Localization.IRequestCultureFeature>().RequestCulture.Culture.TwoLetterISOLanguageName.ToLower();
 
         public LocalizationManager(IOptions<Settings> settings, LocalizationDbContext context, IHttpContextAccessor httpContext,
-            IStringLocalizer localizer, IMemoryCache memoryCache)
+            IStringLocalizer localizer, Microsoft.Extensions.Caching.Memory.IMemoryCache memoryCache)
         {
             _settings = settings.Value;
             _db = context;

@@ -7,6 +7,7 @@ using MimeKit;
 using System.IO;
 using System.Threading.Tasks;
 using IxlaVo.AspNetCore.Services.KeyValue;
+using IxlaVo.AspNetCore.Thread;
 using System;
 using MailKit.Security;
 

@@ -6,6 +6,8 @@ using System.Linq;
 
 namespace IxlaVo.AspNetCore.Services.RawContent
 {
+    using RawContent = IxlaVo.AspNetCore.Models.RawContent;
+
     /// <summary>
     /// Editable page text, keyed by slug and page url.
     /// </summary>

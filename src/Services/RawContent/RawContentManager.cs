@@ -206,6 +206,16 @@ namespace IxlaVo.AspNetCore.Services.RawContent
             return raw;
         }
 
+        public Models.RawContent Get(string slug, string url)
+        {
+            var raw = _db.RawContents.FirstOrDefault(x => x.Slug == slug && x.Lang == Lang);
+            var page = _db.PageContents.FirstOrDefault(x => x.RawContentId == raw.Id && x.Url == url);
+            raw.Place = page.Place;
+            raw.HtmlValue = page.Html;
+            raw.Url = page.Url;
+            return raw;
+        }
+
         private Dictionary<string, RawHtmlElement> ReadPageContent(string url)
         {
             // Place > 0 hides rows seeded by Init. Rows for the url and for "*" are merged by

@@ -48,7 +48,7 @@ namespace IxlaVo.AspNetCore.Services.DContent.Rules
                         $"e.Slug = '{EscapeLiteral(rule.FilterField)}' AND " +
                         rule.ToFilterSQL("e.`Value`", _efactory.Create(rule.ElementType, null, new List<Arg>())) +
                     ")";
-                    if (rule.NextComparer.HasValue)
+                    if (!string.IsNullOrEmpty(rule.NextComparer))
                         sql += $" {rule.NextComparer}";
                 }
                 sql += " ) ";
