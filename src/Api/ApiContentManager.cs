@@ -40,7 +40,7 @@ namespace IxlaVo.AspNetCore.Api
         {
             // Paging is applied to the full category list in memory, so every category is loaded
             // before the slice is taken.
-            var result = _category.GetAll().Skip(offset).Take(count);
+            var result = _category.GetAll().ToList().Skip(offset).Take(count);
             var list = new List<Category>();
             foreach (var r in result)
                 list.Add(GetApiElement(r, false, includeSchema, offset, count, null));
