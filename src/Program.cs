@@ -4,6 +4,7 @@ using IxlaVo.AspNetCore.Configurations;
 using IxlaVo.AspNetCore.Extensions;
 using IxlaVo.AspNetCore.Extensions.Localization;
 using IxlaVo.AspNetCore.Middlewares;
+using IxlaVo.AspNetCore.Services.Backup;
 using IxlaVo.AspNetCore.Services.DContent;
 using IxlaVo.AspNetCore.Services.Gallery;
 using IxlaVo.AspNetCore.Services.Images;
@@ -16,6 +17,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Localization;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -27,6 +29,7 @@ services.Configure<Gallery>(builder.Configuration.GetSection("Gallery"));
 services.Configure<SiteImagesConfiguration>(builder.Configuration.GetSection("SiteImages"));
 services.Configure<MailConfiguration>(builder.Configuration.GetSection("MailConfiguration"));
 services.Configure<RouteOptions>(o => o.ConstraintMap.Add("lang", typeof(LanguageRouteConstraint)));
+services.Configure<HostOptions>(o => o.BackgroundServiceExceptionBehavior = BackgroundServiceExceptionBehavior.Ignore);
 
 services.AddDbContext<DContentDbContext>(o => o.UseMySql(connectionString));
 services.AddDbContext<GalleryDbContext>(o => o.UseMySql(connectionString));
@@ -48,9 +51,12 @@ services.AddScoped<IRawContent, RawContentManager>();
 services.AddScoped<ILocalizationManager, LocalizationManager>();
 services.AddScoped<IKeyValueRepo, KeyValueRepo>();
 services.AddScoped<IEmailSender, EmailSender>();
+services.AddScoped<IGallery, GalleryManager>();
 services.AddMailService();
 services.AddImagesService();
 services.AddBackupService();
+if (builder.Configuration.GetSection("Gallery").Get<Gallery>().UseSeafile)
+    services.AddHostedService<SeafileBackupService>();
 services.AddControllers(o => o.Filters.Add(new MiddlewareFilterAttribute(typeof(LocalizationPipeline))));
 
 var app = builder.Build();

@@ -25,7 +25,8 @@ namespace IxlaVo.AspNetCore.Tests
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
-            Directory.Delete(WebRoot, true);
+            if (Directory.Exists(WebRoot))
+                Directory.Delete(WebRoot, true);
         }
 
         /// <summary>
@@ -42,6 +43,18 @@ namespace IxlaVo.AspNetCore.Tests
             CultureInfo.CurrentUICulture = culture.UICulture;
             scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = context;
             return scope;
+        }
+    }
+
+    /// <summary>
+    /// The program with Gallery.UseSeafile on, so it runs SeafileBackupService.
+    /// </summary>
+    public class SeafileAppFactory : AppFactory
+    {
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            base.ConfigureWebHost(builder);
+            builder.UseSetting("Gallery:UseSeafile", "true");
         }
     }
 
