@@ -15,6 +15,7 @@ using IxlaVo.AspNetCore.Services.RawContent;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -38,7 +39,8 @@ services.AddDbContext<LocalizationDbContext>(o => o.UseMySql(connectionString));
 services.AddDbContext<MailDbContext>(o => o.UseMySql(connectionString));
 services.AddDbContext<RawContentDbContext>(o => o.UseMySql(connectionString));
 
-services.AddMemoryCache();
+// One instance, shared with the providers that AddMailService and AddImagesService build.
+services.AddSingleton<Microsoft.Extensions.Caching.Memory.IMemoryCache>(new MemoryCache(new MemoryCacheOptions()));
 services.AddHttpContextAccessor();
 services.AddSingleton<IStringLocalizerFactory, DbStringLocalizerFactory>();
 services.AddScoped<IStringLocalizer>(sp => sp.GetRequiredService<IStringLocalizerFactory>().Create(null));

@@ -11,21 +11,38 @@ using Xunit;
 namespace IxlaVo.AspNetCore.Tests
 {
     /// <summary>
-    /// The program as it starts, on the README's database, with a web root of its own.
+    /// The program as it starts, on the README's database, with a web root of its own and the
+    /// settings given.
     /// </summary>
     public class AppFactory : WebApplicationFactory<Program>
     {
-        public string WebRoot { get; } = Directory.CreateTempSubdirectory("backend-www").FullName;
+        private readonly bool _ownsWebRoot;
+        private readonly (string Key, string Value)[] _settings;
+
+        public string WebRoot { get; }
+
+        public AppFactory() : this(null)
+        {
+        }
+
+        internal AppFactory(string webRoot, params (string Key, string Value)[] settings)
+        {
+            _ownsWebRoot = webRoot == null;
+            WebRoot = webRoot ?? Directory.CreateTempSubdirectory("backend-www").FullName;
+            _settings = settings;
+        }
 
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
             builder.UseWebRoot(WebRoot);
+            foreach (var setting in _settings)
+                builder.UseSetting(setting.Key, setting.Value);
         }
 
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
-            if (Directory.Exists(WebRoot))
+            if (_ownsWebRoot && Directory.Exists(WebRoot))
                 Directory.Delete(WebRoot, true);
         }
 
@@ -43,18 +60,6 @@ namespace IxlaVo.AspNetCore.Tests
             CultureInfo.CurrentUICulture = culture.UICulture;
             scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = context;
             return scope;
-        }
-    }
-
-    /// <summary>
-    /// The program with Gallery.UseSeafile on, so it runs SeafileBackupService.
-    /// </summary>
-    public class SeafileAppFactory : AppFactory
-    {
-        protected override void ConfigureWebHost(IWebHostBuilder builder)
-        {
-            base.ConfigureWebHost(builder);
-            builder.UseSetting("Gallery:UseSeafile", "true");
         }
     }
 

@@ -156,7 +156,7 @@ namespace IxlaVo.AspNetCore.Tests
             {
                 scope.ServiceProvider.GetRequiredService<IKeyValueRepo>().AddOrUpdate("seafile", new Seafile { Url = new Uri(remote).AbsoluteUri, Login = "site", Password = "site", Library = "lib" });
             }
-            using var app = new SeafileAppFactory();
+            using var app = new AppFactory(null, ("Gallery:UseSeafile", "true"));
             Image image;
             using (var scope = app.Scope())
             {

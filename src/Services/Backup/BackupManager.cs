@@ -76,6 +76,7 @@ namespace IxlaVo.AspNetCore.Services.Backup
             _sourcedir = new DirectoryInfo(Path.Combine(_env.WebRootPath, _directory));
             if (!_sourcedir.Exists) {
                 _logger.LogWarning($"Path {_sourcedir.FullName} not found");
+                StopAsync(default);
                 return;
             }
             switch (_mode) {
