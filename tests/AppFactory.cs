@@ -1,5 +1,8 @@
+using System;
 using System.Globalization;
 using System.IO;
+using IxlaVo.AspNetCore.Configurations;
+using IxlaVo.AspNetCore.Services.KeyValue;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -60,6 +63,18 @@ namespace IxlaVo.AspNetCore.Tests
             CultureInfo.CurrentUICulture = culture.UICulture;
             scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = context;
             return scope;
+        }
+
+        /// <summary>
+        /// Points the "seafile" key-value entry at a new folder holding the library "lib".
+        /// </summary>
+        public string NewSeafileRemote()
+        {
+            var remote = Directory.CreateTempSubdirectory("seafile").FullName;
+            Directory.CreateDirectory(Path.Combine(remote, "lib"));
+            using var scope = Scope();
+            scope.ServiceProvider.GetRequiredService<IKeyValueRepo>().AddOrUpdate("seafile", new Seafile { Url = new Uri(remote).AbsoluteUri, Login = "site", Password = "site", Library = "lib" });
+            return remote;
         }
     }
 

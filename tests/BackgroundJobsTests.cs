@@ -4,11 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ImageMagick;
-using IxlaVo.AspNetCore.Configurations;
 using IxlaVo.AspNetCore.Razor.TagHelpers;
 using IxlaVo.AspNetCore.Services.Backup;
 using IxlaVo.AspNetCore.Services.Images;
-using IxlaVo.AspNetCore.Services.KeyValue;
 using IxlaVo.AspNetCore.Services.Mail;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Rendering;
@@ -143,12 +141,9 @@ namespace IxlaVo.AspNetCore.Tests
         [Fact]
         public async Task FolderBackupUploadsDeletesAndRestores()
         {
-            var remote = Directory.CreateTempSubdirectory("seafile").FullName;
-            var library = Path.Combine(remote, "lib", "docs");
+            var library = Path.Combine(_app.NewSeafileRemote(), "lib", "docs");
             Directory.CreateDirectory(library);
             File.WriteAllText(Path.Combine(library, "old.txt"), "gone locally");
-            using (var scope = _app.Scope())
-                scope.ServiceProvider.GetRequiredService<IKeyValueRepo>().AddOrUpdate("seafile", new Seafile { Url = new Uri(remote).AbsoluteUri, Login = "site", Password = "site", Library = "lib" });
             using var app = new AppFactory();
             var local = Path.Combine(app.WebRoot, "docs");
             Directory.CreateDirectory(local);
@@ -170,10 +165,7 @@ namespace IxlaVo.AspNetCore.Tests
         [Fact]
         public async Task BackupOfAMissingFolderEndsAndCancelStops()
         {
-            var remote = Directory.CreateTempSubdirectory("seafile").FullName;
-            Directory.CreateDirectory(Path.Combine(remote, "lib"));
-            using (var scope = _app.Scope())
-                scope.ServiceProvider.GetRequiredService<IKeyValueRepo>().AddOrUpdate("seafile", new Seafile { Url = new Uri(remote).AbsoluteUri, Login = "site", Password = "site", Library = "lib" });
+            var remote = _app.NewSeafileRemote();
             using var app = new AppFactory();
             var backup = app.Services.GetRequiredService<IBackup>();
 

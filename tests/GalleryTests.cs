@@ -6,9 +6,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 using ImageMagick;
-using IxlaVo.AspNetCore.Configurations;
 using IxlaVo.AspNetCore.Services.Gallery;
-using IxlaVo.AspNetCore.Services.KeyValue;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -150,12 +148,7 @@ namespace IxlaVo.AspNetCore.Tests
         [Fact]
         public async Task UseSeafileMarksWrittenFilesAndTheBackupUploadsThem()
         {
-            var remote = Directory.CreateTempSubdirectory("seafile").FullName;
-            Directory.CreateDirectory(Path.Combine(remote, "lib"));
-            using (var scope = _app.Scope())
-            {
-                scope.ServiceProvider.GetRequiredService<IKeyValueRepo>().AddOrUpdate("seafile", new Seafile { Url = new Uri(remote).AbsoluteUri, Login = "site", Password = "site", Library = "lib" });
-            }
+            var remote = _app.NewSeafileRemote();
             using var app = new AppFactory(null, ("Gallery:UseSeafile", "true"));
             Image image;
             using (var scope = app.Scope())
