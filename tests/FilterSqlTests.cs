@@ -41,5 +41,63 @@ namespace IxlaVo.AspNetCore.Tests
             Assert.Equal("HAVING (  ( `title` LIKE '%sea%'  )  ) ", filter.FilterSQL(_elements));
             Assert.Equal(string.Empty, filter.LimitSQL());
         }
+
+        [Theory]
+        [InlineData("string", FilterType.IS_LESS_THAN, "CHAR_LENGTH(`f`) < CHAR_LENGTH('ab')")]
+        [InlineData("string", FilterType.END_WITH, "`f` LIKE '%ab'")]
+        [InlineData("integer", FilterType.IS_GREATER_THAN_OR_EQUAL_TO, "CONVERT(`f`, INT) >= CONVERT('ab', INT)")]
+        [InlineData("integer", FilterType.END_WITH, "CONVERT(`f`, INT) <> CONVERT('ab', INT)")]
+        [InlineData("decimal", FilterType.IS_LESS_THAN, "CONVERT(REPLACE(`f`,',','.'), DECIMAL(18,2)) < CONVERT(REPLACE('ab',',','.'), DECIMAL(18,2))")]
+        [InlineData("decimal", FilterType.BEGIN_WITH, "CONVERT(REPLACE(`f`,',','.'), DECIMAL(18,0)) = CONVERT(REPLACE('ab',',','.'), DECIMAL(18,0))")]
+        [InlineData("date", FilterType.IS_EQUAL_TO, "str_to_date(`f`,'%d.%m.%Y') = str_to_date('ab','%d.%m.%Y')")]
+        [InlineData("datetime", FilterType.IS_GREATER_THAN, "str_to_date(`f`,'%d.%m.%Y %H:%i:%s') > str_to_date('ab','%d.%m.%Y %H:%i:%s')")]
+        [InlineData("boolean", FilterType.CONTAINS, "`f` = 'ab'")]
+        [InlineData("category", FilterType.DOES_NOT_CONTAIN, "`f` NOT LIKE '%ab%'")]
+        [InlineData("image", FilterType.IS_NOT_EMPTY, "`f` <> ''")]
+        [InlineData("html", FilterType.IS_NULL, "`f` IS NULL")]
+        public void EachElementTypeGivesItsComparisonSql(string element, FilterType type, string expected)
+        {
+            var rule = new RulesFactory().Create(type.ToString());
+            rule.FilterField = "f";
+            rule.Value = "ab";
+
+            Assert.Equal(expected, rule.ToFilterSQL(rule.FilterField, _elements.Create(element, null, new List<Arg>())));
+        }
+
+        [Fact]
+        public void OrderValuesCastByElementType()
+        {
+            var filter = new FilterMaker()
+                .AddOrderBy("name", "string", "Name")
+                .AddOrderBy("price", "decimal", "Price")
+                .AddOrderByDesc("day", "date", "Day")
+                .GetFilter();
+
+            Assert.Equal("ORDER BY ids.`name`, CONVERT(IF(ids.`price` = NULL, '0', ids.`price`), DECIMAL), STR_TO_DATE(IF(ids.`day` = NULL, '01.01.0001', ids.`day`),'%d.%m.%Y') DESC", filter.OrderSQL2(_elements));
+        }
+
+        [Fact]
+        public void ComparersJoinRulesAndGroups()
+        {
+            var filter = new FilterMaker()
+                .AddFilterGroup(new FilterGroup().AddIsEmpty("a", null, "string", "or", "A").AddIsNull("b", null, "string", null, "B").AddComparer("AND"))
+                .AddFilterGroup(new FilterGroup().AddIsNotNull("c", null, "string", null, "C").AddComparer("OR"))
+                .AddFilterGroup(new FilterGroup())
+                .GetFilter();
+            var unsupported = new FilterMaker().AddFilterGroup(new FilterGroup().AddIsNull("a", null, "string", "UNION", "A")).GetFilter();
+
+            Assert.Equal("HAVING (  ( `a` = ''  OR `b` IS NULL  ) AND  ( `c` IS NOT NULL  )  ) ", filter.FilterSQL(_elements));
+            Assert.Throws<System.ArgumentException>(() => unsupported.FilterSQL(_elements));
+            Assert.Equal(string.Empty, new FilterMaker().GetFilter().FilterSQL(_elements));
+        }
+
+        [Fact]
+        public void StrongTagsMustAllMatchAndNoTagsAddNothing()
+        {
+            var strong = new FilterMaker().AddTag("a").AddTag("o'b").UseStrongTags().GetFilter();
+
+            Assert.Equal(" AND ( FIND_IN_SET('a', c.Tags)>0 AND FIND_IN_SET('o''b', c.Tags)>0 ) ", strong.TagsFilterSQL());
+            Assert.Equal(string.Empty, new FilterMaker().GetFilter().TagsFilterSQL());
+        }
     }
 }

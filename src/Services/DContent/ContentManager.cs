@@ -259,6 +259,7 @@ namespace IxlaVo.AspNetCore.Services.DContent
                     var newItem = new Schema
                     {
                         ContentTypeId = typeTo.Id,
+                        Name = item.Name,
                         Element = item.Element,
                         ElementArgs = item.ElementArgs,
                         Enabled = item.Enabled,
@@ -334,7 +335,7 @@ namespace IxlaVo.AspNetCore.Services.DContent
 
         public Content GetContent(long id)
         {
-            var content = _db.Contents.Include(s => s.ContentType).FirstOrDefault(x => x.Id == id);
+            var content = _db.Contents.AsNoTracking().Include(s => s.ContentType).FirstOrDefault(x => x.Id == id);
             if (content == null) return null;
             content.Elements = GetElements(content.Id).ToList();
 

@@ -116,34 +116,34 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
             switch (filter)
             {
                 case IxlaVo.AspNetCore.Services.DContent.Rules.FilterType.IS_EQUAL_TO:
-                    val = "str_to_date('" + fieldname + "','%d.%m.%Y %H:%i:%s') = str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
+                    val = "str_to_date(" + fieldname + ",'%d.%m.%Y %H:%i:%s') = str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
                     break;
                 case IxlaVo.AspNetCore.Services.DContent.Rules.FilterType.IS_NOT_EQUAL_TO:
-                    val = "str_to_date('" + fieldname + "','%d.%m.%Y %H:%i:%s') <> str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
+                    val = "str_to_date(" + fieldname + ",'%d.%m.%Y %H:%i:%s') <> str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
                     break;
                 case IxlaVo.AspNetCore.Services.DContent.Rules.FilterType.IS_LESS_THAN:
-                    val = "str_to_date('" + fieldname + "','%d.%m.%Y %H:%i:%s') < str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
+                    val = "str_to_date(" + fieldname + ",'%d.%m.%Y %H:%i:%s') < str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
                     break;
                 case IxlaVo.AspNetCore.Services.DContent.Rules.FilterType.IS_LESS_THAN_OR_EQUAL_TO:
-                    val = "str_to_date('" + fieldname + "','%d.%m.%Y %H:%i:%s') <= str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
+                    val = "str_to_date(" + fieldname + ",'%d.%m.%Y %H:%i:%s') <= str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
                     break;
                 case IxlaVo.AspNetCore.Services.DContent.Rules.FilterType.IS_GREATER_THAN:
-                    val = "str_to_date('" + fieldname + "','%d.%m.%Y %H:%i:%s') > str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
+                    val = "str_to_date(" + fieldname + ",'%d.%m.%Y %H:%i:%s') > str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
                     break;
                 case IxlaVo.AspNetCore.Services.DContent.Rules.FilterType.IS_GREATER_THAN_OR_EQUAL_TO:
-                    val = "str_to_date('" + fieldname + "','%d.%m.%Y %H:%i:%s') >= str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
+                    val = "str_to_date(" + fieldname + ",'%d.%m.%Y %H:%i:%s') >= str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
                     break;
                 case IxlaVo.AspNetCore.Services.DContent.Rules.FilterType.CONTAINS:
-                    val = "str_to_date('" + fieldname + "','%d.%m.%Y %H:%i:%s') = str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
+                    val = "str_to_date(" + fieldname + ",'%d.%m.%Y %H:%i:%s') = str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
                     break;
                 case IxlaVo.AspNetCore.Services.DContent.Rules.FilterType.DOES_NOT_CONTAIN:
-                    val = "str_to_date('" + fieldname + "','%d.%m.%Y %H:%i:%s') <> str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
+                    val = "str_to_date(" + fieldname + ",'%d.%m.%Y %H:%i:%s') <> str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
                     break;
                 case IxlaVo.AspNetCore.Services.DContent.Rules.FilterType.BEGIN_WITH:
-                    val = "str_to_date('" + fieldname + "','%d.%m.%Y %H:%i:%s') = str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
+                    val = "str_to_date(" + fieldname + ",'%d.%m.%Y %H:%i:%s') = str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
                     break;
                 case IxlaVo.AspNetCore.Services.DContent.Rules.FilterType.END_WITH:
-                    val = "str_to_date('" + fieldname + "','%d.%m.%Y %H:%i:%s') <> str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
+                    val = "str_to_date(" + fieldname + ",'%d.%m.%Y %H:%i:%s') <> str_to_date('" + value + "','%d.%m.%Y %H:%i:%s')";
                     break;
                 case IxlaVo.AspNetCore.Services.DContent.Rules.FilterType.IS_NULL:
                     val = fieldname + " IS NULL";

@@ -25,7 +25,7 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
     public override IEnumerable<string> ArgumentNames => _args;
 
     /// <summary>
-    /// The list holds only "required", yet New needs at least four args to use the ones given.
+    /// The only argument is "required".
     /// </summary>
     private IEnumerable<string> _args = ["required"];
 
@@ -71,9 +71,8 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
     /// <returns>Новый элемент контента, содержащий указанное значение и аргументы.</returns>
     public override BaseElement New(string value, IEnumerable<Arg> args)
     {
-      // Any list with fewer than four args, including a single required arg, is replaced by
-      // EmptyArgs, so what the caller gave is lost.
-      if (args is null || args.Count() < 4)
+      // An empty list is replaced by EmptyArgs.
+      if (args is null || args.Count() < 1)
       {
         args = EmptyArgs();
       }
