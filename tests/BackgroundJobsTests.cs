@@ -75,6 +75,7 @@ namespace IxlaVo.AspNetCore.Tests
 
             Assert.Single(Directory.GetFiles(queue, "*.eml"));
             Assert.Single(smtp.Messages);
+            Directory.Delete(queue, true);
         }
 
         [Fact]
@@ -90,6 +91,7 @@ namespace IxlaVo.AspNetCore.Tests
             await Task.Delay(2500);
 
             Assert.Single(Directory.GetFiles(queue, "*.eml"));
+            Directory.Delete(queue, true);
         }
 
         private static async Task<TagHelperOutput> Render(AppFactory app, string src, string query = "")
