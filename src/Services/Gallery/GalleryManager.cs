@@ -43,7 +43,7 @@ namespace IxlaVo.AspNetCore.Services.Gallery
         {
             var image = _db.Images.FirstOrDefault(x => x.Id == id);
             if (image != null)
-                image.ExistingWidths = ExistingWidths(id);
+                image.ExistingWidths = Widths(image);
             return image;
         }
 
@@ -87,7 +87,7 @@ namespace IxlaVo.AspNetCore.Services.Gallery
             var image = _db.Images.FirstOrDefault(x => x.Id == id);
             if (image == null)
                 return false;
-            foreach (var width in ExistingWidths(id))
+            foreach (var width in Widths(image))
                 DeleteFile(FilePath(image, width));
             DeleteFile(FilePath(image));
             _db.Remove(image);
@@ -122,8 +122,10 @@ namespace IxlaVo.AspNetCore.Services.Gallery
             var image = _db.Images.FirstOrDefault(x => x.Id == id);
             if (image == null)
                 return new List<int>();
-            return AllowedWidths().Where(x => File.Exists(FilePath(image, x))).ToList();
+            return Widths(image);
         }
+
+        private IEnumerable<int> Widths(Image image) => AllowedWidths().Where(x => File.Exists(FilePath(image, x))).ToList();
 
         /// <summary>
         /// Resizes the original to the width, keeping its aspect; a width at or above the
@@ -144,7 +146,7 @@ namespace IxlaVo.AspNetCore.Services.Gallery
                 variant.Write(target);
             }
             Log(target, exists ? "update" : "create");
-            image.ExistingWidths = ExistingWidths(id);
+            image.ExistingWidths = Widths(image);
             return image;
         }
 
