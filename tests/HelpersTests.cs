@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using IxlaVo.AspNetCore.Attributes;
 using IxlaVo.AspNetCore.Extensions;
 using IxlaVo.AspNetCore.Services.DContent;
 using Xunit;
@@ -71,7 +72,32 @@ namespace IxlaVo.AspNetCore.Tests
             Assert.Equal(new[] { "Region", "jan", "feb" }, table.Columns.Cast<System.Data.DataColumn>().Select(x => x.ColumnName));
             Assert.Equal(new object[] { "north", "5", "2" }, table.Rows[0].ItemArray);
             Assert.Equal(new object[] { "south", "3", "0" }, table.Rows[1].ItemArray);
-            Assert.IsType<Sale>(new Content().AsType<Sale>());
+        }
+
+        [Fact]
+        public void AsTypeFillsFieldPropertiesFromElements()
+        {
+            var content = new Content
+            {
+                Elements = new[] { ("Name", "string", "An-2"), ("seats", "integer", "12"), ("biplane", "boolean", "on") }
+                    .Select(x => new Element { Value = x.Item3, Schema = new Schema { Slug = x.Item1, Element = x.Item2 } }).ToList()
+            };
+
+            var plane = content.AsType<Plane>();
+
+            Assert.Equal(("An-2", 12, true, null), (plane.Name, plane.Seats, plane.Biplane, plane.Maiden));
+        }
+
+        public class Plane
+        {
+            [Field("name", FieldType.String)]
+            public string Name { get; set; }
+            [Field("Seats", FieldType.Integer)]
+            public int Seats { get; set; }
+            [Field("biplane", FieldType.Boolean)]
+            public bool Biplane { get; set; }
+            [Field("maiden", FieldType.Date)]
+            public string Maiden { get; set; }
         }
 
         public class Sale

@@ -60,6 +60,12 @@ namespace IxlaVo.AspNetCore.Extensions
             // T needs a public parameterless constructor or CreateInstance throws.
             T obj = (T)Activator.CreateInstance(typeof(T));
             var props = obj.GetType().GetProperties().Where(x => x.IsDefined(typeof(Attributes.Field), false));
+            foreach (var prop in props)
+            {
+                var element = content.Elements.FirstOrDefault(x => x.Schema.Slug.ToLower() == prop.GetCustomAttribute<Attributes.Field>().Slug.ToLower());
+                if (element != null)
+                    prop.SetValue(obj, prop.PropertyType == typeof(bool) ? element.Value == "on" : Convert.ChangeType(element.Value, prop.PropertyType));
+            }
 
             return obj;
         }
