@@ -108,13 +108,18 @@ namespace IxlaVo.AspNetCore.Tests
             return output;
         }
 
+        private static void WriteImage(AppFactory app, string name, uint width, uint height)
+        {
+            Directory.CreateDirectory(Path.Combine(app.WebRoot, "img"));
+            using var picture = new MagickImage(MagickColors.Green, width, height);
+            picture.Write(Path.Combine(app.WebRoot, "img", name), MagickFormat.Jpeg);
+        }
+
         [Fact]
         public async Task SiteImagesGetWebpWidthsThatSurviveARestartUntilCleaned()
         {
             using var app = new AppFactory();
-            Directory.CreateDirectory(Path.Combine(app.WebRoot, "img"));
-            using (var picture = new MagickImage(MagickColors.Green, 1000, 500))
-                picture.Write(Path.Combine(app.WebRoot, "img", "x.jpg"), MagickFormat.Jpeg);
+            WriteImage(app, "x.jpg", 1000, 500);
 
             var first = await Render(app, "~/img/x.jpg");
             Assert.Equal("img", first.TagName);
@@ -122,6 +127,7 @@ namespace IxlaVo.AspNetCore.Tests
             Assert.Equal("/img/x.jpg", first.Attributes["data-src"].Value);
 
             var builder = app.Services.GetRequiredService<ImagesBuilderService>();
+            builder.EverySeconds = 1;
             await builder.StartAsync(default);
             TagHelperOutput built = null;
             Assert.True(await Eventually(() => (built = Render(app, "/img/x.jpg").Result).Attributes.ContainsName("data-srcset")));
@@ -138,6 +144,25 @@ namespace IxlaVo.AspNetCore.Tests
                 Assert.Equal("/img/x.jpg", cleaned.Attributes["data-src"].Value);
             }
             Assert.Empty(Directory.GetDirectories(Path.Combine(app.WebRoot, "siteimages")));
+        }
+
+        [Fact]
+        public async Task ImagesQueuedWhileRebuildRunsDoNotStopIt()
+        {
+            using var app = new AppFactory();
+            WriteImage(app, "big.jpg", 2000, 1000);
+            var images = app.Services.GetRequiredService<IImages>();
+
+            Assert.Null(images.Get("/img/big.jpg"));
+            var rebuild = Task.Run(images.Rebuild);
+            for (var i = 0; !rebuild.IsCompleted; i++)
+            {
+                images.Get($"/img/new{i}.jpg");
+                await Task.Delay(10);
+            }
+
+            await rebuild;
+            Assert.Contains(".webp 1920w", images.Get("/img/big.jpg").ImgSrcSet);
         }
 
         [Fact]
@@ -179,6 +204,8 @@ namespace IxlaVo.AspNetCore.Tests
             Assert.True(backup.Backup("docs", false, false));
             backup.Cancel();
             Assert.False(backup.InProgress);
+            // A run that began before Cancel ends before the program, and its session, are disposed.
+            await Task.Delay(500);
         }
     }
 }

@@ -242,12 +242,12 @@ namespace IxlaVo.AspNetCore.Services.Images
         }
 
         /// <summary>
-        /// Fills in slugs for pending paths; entries stay in the set until Get moves them to the
-        /// cache.
+        /// Fills in slugs for pending paths, walking a copy of the set so Get may add and remove
+        /// meanwhile; entries stay in the set until Get moves them to the cache.
         /// </summary>
         public async Task Rebuild()
         {
-            foreach(var x in _images)
+            foreach(var x in _images.ToList())
             {
                 if(string.IsNullOrEmpty(x.Slug))
                 {
