@@ -62,7 +62,8 @@ namespace IxlaVo.AspNetCore.Extensions
             var props = obj.GetType().GetProperties().Where(x => x.IsDefined(typeof(Attributes.Field), false));
             foreach (var prop in props)
             {
-                var element = content.Elements.FirstOrDefault(x => x.Schema.Slug.ToLower() == prop.GetCustomAttribute<Attributes.Field>().Slug.ToLower());
+                var slug = prop.GetCustomAttribute<Attributes.Field>().Slug.ToLower();
+                var element = content.Elements.FirstOrDefault(x => x.Schema.Slug.ToLower() == slug);
                 if (element != null)
                     prop.SetValue(obj, prop.PropertyType == typeof(bool) ? element.Value == "on" : Convert.ChangeType(element.Value, prop.PropertyType));
             }
