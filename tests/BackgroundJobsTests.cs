@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Claims;
 using System.Threading.Tasks;
 using ImageMagick;
 using IxlaVo.AspNetCore.Razor.TagHelpers;
@@ -94,11 +95,13 @@ namespace IxlaVo.AspNetCore.Tests
             Directory.Delete(queue, true);
         }
 
-        private static async Task<TagHelperOutput> Render(AppFactory app, string src, string query = "")
+        private static async Task<TagHelperOutput> Render(AppFactory app, string src, string query = "", bool signedIn = false)
         {
             using var scope = app.Scope();
             var helper = ActivatorUtilities.CreateInstance<SImageTagHelper>(scope.ServiceProvider);
             var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+            if (signedIn)
+                http.User = new ClaimsPrincipal(new ClaimsIdentity("site"));
             http.Request.QueryString = new QueryString(query);
             helper.Src = src;
             helper.ViewContext = new ViewContext { HttpContext = http };
@@ -140,7 +143,8 @@ namespace IxlaVo.AspNetCore.Tests
             using (var restarted = new AppFactory(app.WebRoot))
             {
                 Assert.Equal(srcset, (await Render(restarted, "/img/x.jpg")).Attributes["data-srcset"].Value);
-                var cleaned = await Render(restarted, "/img/x.jpg", "?img=clean");
+                Assert.Equal(srcset, (await Render(restarted, "/img/x.jpg", "?img=clean")).Attributes["data-srcset"].Value);
+                var cleaned = await Render(restarted, "/img/x.jpg", "?img=clean", true);
                 Assert.Equal("/img/x.jpg", cleaned.Attributes["data-src"].Value);
             }
             Assert.Empty(Directory.GetDirectories(Path.Combine(app.WebRoot, "siteimages")));

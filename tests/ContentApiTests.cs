@@ -168,10 +168,14 @@ namespace IxlaVo.AspNetCore.Tests
 
             var response = await client.GetAsync("/en/x");
             var home = await client.GetAsync("/en");
+            var mixed = await client.GetAsync("/en/Some/Page?q=Abc");
+            var doubled = await client.GetAsync("/en//example.com/a");
 
             Assert.Equal(HttpStatusCode.MovedPermanently, response.StatusCode);
             Assert.Equal("/x", response.Headers.Location.OriginalString);
             Assert.Equal("/", home.Headers.Location.OriginalString);
+            Assert.Equal("/Some/Page?q=Abc", mixed.Headers.Location.OriginalString);
+            Assert.Equal("/example.com/a", doubled.Headers.Location.OriginalString);
         }
 
         [Fact]

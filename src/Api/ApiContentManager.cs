@@ -168,13 +168,12 @@ namespace IxlaVo.AspNetCore.Api
                 for (int i = 0; i < limits.Count(); i++)
                 {
                     long o = limits.ElementAt(i).Offset;
-                    // The window is inclusive on both ends over Priority values, not row
-                    // positions. Offset 0 with count 10 keeps priorities 0 through 10, which can
-                    // be eleven rows.
+                    // The window is over Priority values (from 1), not row positions. Offset 0
+                    // with count 10 keeps priorities 1 through 10.
                     var l = o + limits.ElementAt(i).Count;
                     // Category slugs are bound as parameters; only the numeric bounds are inlined.
                     parameters.Add("limit" + i, limits.ElementAt(i).Category);
-                    sql += $"(g.Slug = @limit{i} AND gct.Priority >= {o} AND gct.Priority <= {l})";
+                    sql += $"(g.Slug = @limit{i} AND gct.Priority > {o} AND gct.Priority <= {l})";
                     if (i < limits.Count() - 1)
                         sql += " OR ";
                 }

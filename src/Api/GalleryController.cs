@@ -22,9 +22,8 @@ namespace IxlaVo.AspNetCore.Api
         [HttpGet()]
         public IActionResult Get(string search = "", int page = 1, int pagelen = 10)
         {
-            // The total counts all images even when a search is given, so "more" is relative to
-            // the unfiltered set.
-            int total = _gallery.GetAllImages().Count();
+            // The total counts the images that the search matches, so "more" is relative to them.
+            int total = _gallery.GetAllImages().Count(x => string.IsNullOrEmpty(search) || x.Slug.Contains(search) || (x.Description != null && x.Description.Contains(search)));
             // Paging is 1-based: page 2 with pagelen 10 skips 10. Search is a case-sensitive
             // substring match on slug or description.
             var items = string.IsNullOrEmpty(search) ? _gallery.GetAllImages().OrderBy(x => x.Slug).Skip((page - 1) * pagelen).Take(pagelen)

@@ -24,15 +24,15 @@ namespace IxlaVo.AspNetCore.Middlewares {
             var path = httpContext.Request.Path.ToString().ToLower();
 
             if(path.Length > 2  ) {
-                if(path.EndsWith("/"+_settings.DefaultLanguage) || 
-                   path.EndsWith("/"+_settings.DefaultLanguage+"/") ) {
+                if(path == "/"+_settings.DefaultLanguage || 
+                   path == "/"+_settings.DefaultLanguage+"/" ) {
                         httpContext.Response.Redirect("/", permanent: true);
 
                 } else if( path.StartsWith("/"+_settings.DefaultLanguage+"/") ) {
-                    var regex  = new Regex("/"+_settings.DefaultLanguage+"/(.+)");
-                    var result = regex.Match(path).Groups[1].Value;
+                    var regex  = new Regex("/"+_settings.DefaultLanguage+"/(.+)", RegexOptions.IgnoreCase);
+                    var result = regex.Match(httpContext.Request.Path.ToString()).Groups[1].Value.TrimStart('/');
 
-                    httpContext.Response.Redirect("/"+result, permanent: true);
+                    httpContext.Response.Redirect("/"+result+httpContext.Request.QueryString, permanent: true);
 
                 } else {
                    await _nextDelegate.Invoke(httpContext);

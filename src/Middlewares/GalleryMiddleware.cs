@@ -178,7 +178,7 @@ namespace IxlaVo.AspNetCore.Middlewares
                     // can still return 304 above.
                     if (!noCache)
                     {
-                        context.Response.Headers.Add("last-modified", new StringValues(HeaderDateString(file.LastModified.Date)));
+                        context.Response.Headers.Add("last-modified", new StringValues(HeaderDateString(file.LastModified.UtcDateTime)));
                         context.Response.Headers.Add("ETag", eTagValue);
                     }
                     context.Response.StatusCode = (int)HttpStatusCode.OK;

@@ -48,7 +48,7 @@ namespace IxlaVo.AspNetCore.Razor.TagHelpers {
             output.Attributes.Add("src", _config.Placeholder );
             var siteImage = _images.Get( path );
 
-            if (ViewContext.HttpContext.Request.Query["img"] == "clean") {
+            if (ViewContext.HttpContext.Request.Query["img"] == "clean" && ViewContext.HttpContext.User.Identity?.IsAuthenticated == true) {
                 await _images.Remove( path );
                 siteImage = null;
             }
