@@ -114,6 +114,7 @@ namespace IxlaVo.AspNetCore.Tests
                 Assert.Equal("Lamp", content.UpdateContent(entry).Description);
                 var copy = content.Copy(entry.Id, "lamp2" + _id, "Second lamp", true);
                 Assert.Equal(3, content.GetContents().Where(x => x.Id == copy.Id).SelectMany(x => x.Elements).Count());
+                Assert.Equal("bare2" + _id, content.Copy(AddEntry(content, type.Id, "bare" + _id).Id, "bare2" + _id, "Bare", true).Slug);
             }
             using (var scope = _app.Scope("ru"))
             {
@@ -185,6 +186,8 @@ namespace IxlaVo.AspNetCore.Tests
                 Assert.Null(categories.Add(new Category { Slug = "shelf" + _id, Title = "Again", ContentTypeId = type.Id, Static = true, Enabled = true }));
                 foreach (var entry in entries)
                     categories.AddContent(id, entry);
+                var other = content.AddContentType(new ContentType { Slug = "other" + _id, Name = "Other", Enabled = true });
+                categories.Add(new Category { Slug = "other" + _id, Title = "Other", ContentTypeId = other.Id, Static = true, Enabled = true });
             }
             using (var scope = _app.Scope("ru"))
             {
@@ -194,6 +197,8 @@ namespace IxlaVo.AspNetCore.Tests
                 category.Title = "Полка";
                 categories.Update(category);
                 Assert.Equal("Полка", categories.Get("shelf" + _id).Title);
+                category.Slug = "other" + _id;
+                Assert.Null(categories.Update(category));
             }
             using (var scope = _app.Scope("en"))
             {

@@ -40,6 +40,8 @@ namespace IxlaVo.AspNetCore.Tests
             Assert.IsType<Contains>(filter.FilterGroups[0].FilterRules[0]);
             Assert.Equal("HAVING (  ( `title` LIKE '%sea%'  )  ) ", filter.FilterSQL(_elements));
             Assert.Equal(string.Empty, filter.LimitSQL());
+            var bare = JsonConvert.DeserializeObject<Services.DContent.Filter>("{\"FilterGroups\":[{\"FilterRules\":[{\"Type\":6,\"FilterField\":\"title\",\"ElementType\":\"string\",\"Value\":\"sea\"}]}]}", new RuleConverter(new RulesFactory()));
+            Assert.Equal(filter.FilterSQL(_elements), bare.FilterSQL(_elements));
         }
 
         [Theory]
@@ -81,6 +83,7 @@ namespace IxlaVo.AspNetCore.Tests
         {
             var filter = new FilterMaker()
                 .AddFilterGroup(new FilterGroup().AddIsEmpty("a", null, "string", "or", "A").AddIsNull("b", null, "string", null, "B").AddComparer("AND"))
+                .AddFilterGroup(new FilterGroup().AddComparer("OR"))
                 .AddFilterGroup(new FilterGroup().AddIsNotNull("c", null, "string", null, "C").AddComparer("OR"))
                 .AddFilterGroup(new FilterGroup())
                 .GetFilter();
@@ -89,6 +92,12 @@ namespace IxlaVo.AspNetCore.Tests
             Assert.Equal("HAVING (  ( `a` = ''  OR `b` IS NULL  ) AND  ( `c` IS NOT NULL  )  ) ", filter.FilterSQL(_elements));
             Assert.Throws<System.ArgumentException>(() => unsupported.FilterSQL(_elements));
             Assert.Equal(string.Empty, new FilterMaker().GetFilter().FilterSQL(_elements));
+            Assert.Equal(string.Empty, new FilterMaker().AddFilterGroup(new FilterGroup()).GetFilter().FilterSQL(_elements));
+
+            var rules = new Services.DContent.Rules.Filter(_elements) { FilterRules = new List<BaseRule> { new EqualTo { FilterField = "a", ElementType = "string", Value = "x", NextComparer = "or" }, new IsNull { FilterField = "b", ElementType = "string" } } };
+            Assert.Equal("AND ( (e.Slug = 'a' AND e.`Value` = 'x') OR(e.Slug = 'b' AND e.`Value` IS NULL) ) ", rules.FilterSQL());
+            rules.FilterRules[0].NextComparer = "UNION";
+            Assert.Throws<System.ArgumentException>(() => rules.FilterSQL());
         }
 
         [Fact]

@@ -225,6 +225,7 @@ namespace IxlaVo.AspNetCore.Services.DContent
                     catch
                     {
                         dbcx.Rollback();
+                        throw;
                     }
                 }
             }
@@ -253,6 +254,7 @@ namespace IxlaVo.AspNetCore.Services.DContent
                     catch
                     {
                         dbcx.Rollback();
+                        throw;
                     }
                 }
             }
@@ -277,7 +279,7 @@ namespace IxlaVo.AspNetCore.Services.DContent
                 return null;
             }
 
-            if (_db.Categories.FirstOrDefault(x => x.Slug == model.Slug && x.ContentTypeId == model.ContentTypeId && x.Id != item.Id) != null)
+            if (_db.Categories.FirstOrDefault(x => x.Slug == model.Slug && x.Id != item.Id) != null)
             {
                 return null;
             }
@@ -286,7 +288,7 @@ namespace IxlaVo.AspNetCore.Services.DContent
             item.Title = LocalizedValueHelper.Get(item.Titles, CurrentLanguage);
             item.Slug = model.Slug;
 
-            var old = item.Enabled && !item.Static && item.Filter != null;
+            var old = model.Enabled && !item.Static && item.Filter != null;
 
             item.Enabled = model.Enabled;
 

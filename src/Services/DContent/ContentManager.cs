@@ -473,10 +473,7 @@ namespace IxlaVo.AspNetCore.Services.DContent
 
         public Content Copy(long id, string slug, string description, bool enabled)
         {
-            var item = _db.Contents.Join(_db.Elements, c => c.Id, e => e.ContentId, (c, e) => new { c, e })
-                      .Where(x => x.c.Id == id)
-                      .Select(x => x.c)
-                      .FirstOrDefault();
+            var item = _db.Contents.FirstOrDefault(x => x.Id == id);
 
             if (item != null)
             {
@@ -596,10 +593,12 @@ namespace IxlaVo.AspNetCore.Services.DContent
                         Lang = lang
                     };
                     db.Execute("INSERT INTO Elements (SchemaId, ContentId, Lang, Value) VALUES (@SchemaId, @ContentId, @Lang, @Value);", e);
+                    e.Id = db.ExecuteScalar<long>("SELECT LAST_INSERT_ID();");
                 }
                 else
                 {
                     db.Execute("UPDATE Elements SET Value = @value WHERE Id = @id", new { value = schema.ParseValue(value), id = e.Id });
+                    e.Value = schema.ParseValue(value);
                 }
             }
             return e;

@@ -39,7 +39,7 @@ namespace IxlaVo.AspNetCore.Services.DContent
         public string FilterSQL(ElementsFactory _efactory)
         {
             string filter = "";
-            if (FilterGroups != null && FilterGroups.Count() > 0)
+            if (FilterGroups != null && FilterGroups.Any(x => x.FilterRules.Count > 0))
             {
                 filter += "HAVING ( ";
                 var index =0;
@@ -51,7 +51,7 @@ namespace IxlaVo.AspNetCore.Services.DContent
                         filter += " ( ";
                         filter += filterGroup.GetRules(_efactory);
                         filter += " ) ";
-                        if ( !string.IsNullOrEmpty(filterGroup.Comparer) && FilterGroups.Count() > index+1 && FilterGroups[index+1].FilterRules.Count > 0 )
+                        if ( !string.IsNullOrEmpty(filterGroup.Comparer) && FilterGroups.Skip(index+1).Any(x => x.FilterRules.Count > 0) )
                         {
                             filter += LogicalOperator(filterGroup.Comparer)+" ";
                         }

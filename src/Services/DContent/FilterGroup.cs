@@ -28,7 +28,7 @@ namespace IxlaVo.AspNetCore.Services.DContent
             return filter;
         }
 
-        private static string LogicalOperator(string comparer)
+        internal static string LogicalOperator(string comparer)
         {
             var op = comparer.Trim().ToUpperInvariant();
             switch (op)

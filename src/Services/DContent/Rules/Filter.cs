@@ -46,10 +46,10 @@ namespace IxlaVo.AspNetCore.Services.DContent.Rules
                 {
                     sql += "(" +
                         $"e.Slug = '{EscapeLiteral(rule.FilterField)}' AND " +
-                        rule.ToFilterSQL("e.`Value`", _efactory.Create(rule.ElementType, null, new List<Arg>())) +
+                        _efactory.Create(rule.ElementType, null, new List<Arg>()).FilterValue("e.`Value`", rule.Type, rule.Value) +
                     ")";
                     if (!string.IsNullOrEmpty(rule.NextComparer))
-                        sql += $" {rule.NextComparer}";
+                        sql += $" {FilterGroup.LogicalOperator(rule.NextComparer)}";
                 }
                 sql += " ) ";
             }

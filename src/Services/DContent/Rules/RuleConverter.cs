@@ -19,10 +19,10 @@ namespace IxlaVo.AspNetCore.Services.DContent.Rules
 
                 BaseRule baseRule = _rulesFactory.Create(type.ToString());
                 baseRule.FilterField = jObject["FilterField"].Value<string>();
-                baseRule.NextComparer = jObject["NextComparer"].Value<string>();
+                baseRule.NextComparer = jObject["NextComparer"]?.Value<string>();
                 baseRule.ElementType = jObject["ElementType"].Value<string>();
-                baseRule.FilterFieldTitle = jObject["FilterFieldTitle"].Value<string>();
-                baseRule.Value = jObject["Value"].Value<string>();
+                baseRule.FilterFieldTitle = jObject["FilterFieldTitle"]?.Value<string>();
+                baseRule.Value = jObject["Value"]?.Value<string>();
 
                 return baseRule;
             }
