@@ -46,11 +46,11 @@ namespace IxlaVo.AspNetCore.Tests
             return queue;
         }
 
-        private static void Send(AppFactory app, string subject)
+        private static void Send(AppFactory app, string subject, DateTime? dateToSend = null)
         {
             using var scope = app.Scope();
             var mailbox = scope.ServiceProvider.GetRequiredService<IOptions<MailConfiguration>>().Value;
-            scope.ServiceProvider.GetRequiredService<IEmailSender>().SendEmail(mailbox, "reader@localhost", subject, "<p>Hello</p>");
+            scope.ServiceProvider.GetRequiredService<IEmailSender>().SendEmail(mailbox, "reader@localhost", subject, "<p>Hello</p>", null, dateToSend);
         }
 
         [Fact]
@@ -61,8 +61,10 @@ namespace IxlaVo.AspNetCore.Tests
             using var app = new AppFactory(null, ("MailConfiguration:SmtpServer", "127.0.0.1"), ("MailConfiguration:Port", smtp.Port.ToString()));
 
             Send(app, "First");
+            Send(app, "Tomorrow", DateTime.Now.AddDays(1));
 
-            Assert.True(await Eventually(() => smtp.Messages.Count == 1 && Directory.GetFiles(queue).Length == 0));
+            Assert.True(await Eventually(() => smtp.Messages.Count == 1 && Directory.GetFiles(queue).Length == 1));
+            await Task.Delay(1500);
             Assert.Contains("Subject: First", smtp.Messages.Single());
 
             using (var scope = app.Scope())
@@ -74,7 +76,7 @@ namespace IxlaVo.AspNetCore.Tests
             Send(app, "Second");
             await Task.Delay(2500);
 
-            Assert.Single(Directory.GetFiles(queue, "*.eml"));
+            Assert.Equal(2, Directory.GetFiles(queue, "*.eml").Length);
             Assert.Single(smtp.Messages);
             Directory.Delete(queue, true);
         }
@@ -181,6 +183,8 @@ namespace IxlaVo.AspNetCore.Tests
             File.WriteAllText(Path.Combine(local, "a.txt"), "a");
             File.WriteAllText(Path.Combine(local, "b.txt"), "b");
             var backup = app.Services.GetRequiredService<IBackup>();
+            var files = app.Services.GetRequiredService<IRemoteFileManager>();
+            Assert.Empty(await files.GetFilesAsync("docs"));
 
             Assert.True(backup.Backup("docs", false, true));
             Assert.True(await Eventually(() => !backup.InProgress && !File.Exists(Path.Combine(library, "old.txt"))));
@@ -191,6 +195,25 @@ namespace IxlaVo.AspNetCore.Tests
             Assert.True(backup.Restore("docs", false, false));
             Assert.True(await Eventually(() => File.Exists(Path.Combine(local, "a.txt"))));
             Assert.Equal("a", File.ReadAllText(Path.Combine(local, "a.txt")));
+
+            // A run that fails midway (the remote "clash" is a file) ends its session.
+            Directory.CreateDirectory(Path.Combine(app.WebRoot, "clash"));
+            File.WriteAllText(Path.Combine(app.WebRoot, "clash", "x.txt"), "x");
+            File.WriteAllText(Path.Combine(library, "..", "clash"), "a file");
+            Assert.True(await Eventually(() => !backup.InProgress));
+            Assert.True(backup.Backup("clash", false, false));
+            Assert.True(await Eventually(() => !backup.InProgress));
+            File.WriteAllText(Path.Combine(local, "c.txt"), "c");
+            Assert.True(backup.Backup("docs", false, false));
+            Assert.True(await Eventually(() => !backup.InProgress));
+            Assert.True(File.Exists(Path.Combine(library, "c.txt")));
+
+            // A download that fails keeps the local file.
+            Assert.True(await files.TryConnect());
+            File.WriteAllText(Path.Combine(local, "only.txt"), "mine");
+            await Record.ExceptionAsync(() => files.DownloadFileAsync("docs", "only.txt"));
+            await files.Disconnect();
+            Assert.Equal("mine", File.ReadAllText(Path.Combine(local, "only.txt")));
         }
 
         [Fact]

@@ -159,11 +159,19 @@ namespace IxlaVo.AspNetCore.Tests
             }
 
             var uploaded = Path.Combine(remote, "lib", "gallery", "100", image.FileName);
-            for (var i = 0; i < 100 && !File.Exists(uploaded); i++)
+            var marker = Path.Combine(app.WebRoot, "filelog", "gallery", "100", image.FileName);
+            for (var i = 0; i < 100 && (!File.Exists(uploaded) || File.Exists(marker)); i++)
                 await Task.Delay(100);
 
             Assert.Equal(File.ReadAllBytes(Path.Combine(GalleryPath(app), "100", image.FileName)), File.ReadAllBytes(uploaded));
-            Assert.False(File.Exists(Path.Combine(app.WebRoot, "filelog", "gallery", "100", image.FileName)));
+            Assert.False(File.Exists(marker));
+
+            using (var scope = app.Scope())
+                scope.ServiceProvider.GetRequiredService<IGallery>().AddOrUpdateVariant(image.Id, 50);
+            var later = Path.Combine(remote, "lib", "gallery", "50", image.FileName);
+            for (var i = 0; i < 50 && !File.Exists(later); i++)
+                await Task.Delay(100);
+            Assert.True(File.Exists(later));
             Assert.Equal(HttpStatusCode.OK, (await app.CreateClient().GetAsync("/api/gallery")).StatusCode);
         }
     }

@@ -43,7 +43,8 @@ namespace IxlaVo.AspNetCore.Services.Backup
             _logger = sp.GetService<ILogger<SeafileBackupService>>();
             // Builds its own key-value context instead of a scoped one, because a hosted service
             // outlives request scopes.
-            _keys = new KeyValueRepo(new KeyValueDbContext(new DbContextOptionsBuilder<KeyValueDbContext>().UseMySql(configuration.GetConnectionString("DefaultConnection")).Options));
+            using var db = new KeyValueDbContext(new DbContextOptionsBuilder<KeyValueDbContext>().UseMySql(configuration.GetConnectionString("DefaultConnection")).Options);
+            _keys = new KeyValueRepo(db);
             // Read once at construction. A null value makes every Process call return early, so
             // configuration changes need a restart.
             _seafile = _keys.GetValue<Seafile>("seafile");
@@ -57,9 +58,8 @@ namespace IxlaVo.AspNetCore.Services.Backup
             {
                 InProgress = true;
                 _logger.LogDebug("Seafile backup service running in background");
-                // Process is async void and is not awaited, so a new pass can start every second
-                // while an earlier one is still running.
-                Process();
+                // Each pass ends before the next one starts, a second later.
+                await Process();
                 await Task.Delay(1000, stoppingToken);
             }
             _logger.LogDebug("Seafile backup service is stopping");
@@ -110,7 +110,7 @@ namespace IxlaVo.AspNetCore.Services.Backup
             if (await session.DeleteFile(lib, path.Replace(Path.DirectorySeparatorChar, '/')))
             {
                 var seafiledir = TargetSeafileDir(path);
-                if ((await session.ListDirectory(lib, seafiledir)).Count == 0)
+                if (seafiledir.Length > 0 && (await session.ListDirectory(lib, seafiledir)).Count == 0)
                     await session.DeleteDirectory(lib, seafiledir);
             }
            
@@ -119,13 +119,13 @@ namespace IxlaVo.AspNetCore.Services.Backup
 
         private async Task<bool> Download(SeafSession session, SeafLibrary lib, string path)
         {
-            // Any local copy is removed before the stream is opened, so a failed download leaves
-            // no file behind.
-            if (File.Exists(_env.WebRootPath + path))
-                File.Delete(_env.WebRootPath + path);
             _logger.LogDebug("Start downloading file {0} from library {1}", path, lib.Name);
             using (var stream = await session.DownloadFile(lib, path.Replace(Path.DirectorySeparatorChar, '/')))
             {
+                // Any local copy is removed once the remote file is open, so a failed download
+                // keeps it.
+                if (File.Exists(_env.WebRootPath + path))
+                    File.Delete(_env.WebRootPath + path);
                 var file = new FileInfo(_env.WebRootPath + path);
                 if (!file.Directory.Exists)
                 {
@@ -155,7 +155,7 @@ namespace IxlaVo.AspNetCore.Services.Backup
                 .Select(s => new FileLog { Path = s.FullName.Replace(LogPath, ""), Date = s.LastWriteTime });
         }
 
-        private async void Process()
+        private async Task Process()
         {
             _logger.LogWarning("Start background process for backup");
             if (_seafile is null)
@@ -208,15 +208,13 @@ namespace IxlaVo.AspNetCore.Services.Backup
                                 FileInfo fileinfo = new FileInfo(LogPath + path.Path);
                                 var directory = fileinfo.Directory;
                                 File.Delete(LogPath + path.Path);
-                                if (directory.EnumerateFileSystemInfos().Count() == 0)
+                                if (directory.FullName != LogPath && directory.EnumerateFileSystemInfos().Count() == 0)
                                     directory.Delete();
                             }
                         }
                     }
                 }
-                // This stops the hosted service after the first pass that gets here, including one
-                // with an empty queue. An exception skips it and leaves InProgress true.
-                await StopAsync(default(CancellationToken));
+                // An exception skips this and leaves InProgress true.
                 InProgress = false;
 
             }

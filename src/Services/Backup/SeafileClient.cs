@@ -37,7 +37,8 @@ namespace IxlaVo.AspNetCore.Services.Backup
             Logger = sp.GetService<ILogger<SeafileClient>>();
             // Builds its own key-value context from the connection string, so the storage settings
             // under "seafile" are read once, when the object is created.
-            _keys = new KeyValueRepo(new KeyValueDbContext(new DbContextOptionsBuilder<KeyValueDbContext>().UseMySql(configuration.GetConnectionString("DefaultConnection")).Options), cache);
+            using var db = new KeyValueDbContext(new DbContextOptionsBuilder<KeyValueDbContext>().UseMySql(configuration.GetConnectionString("DefaultConnection")).Options);
+            _keys = new KeyValueRepo(db, cache);
             _seafile = _keys.GetValue<Seafile>("seafile");
         }
         /// <summary>
@@ -78,7 +79,7 @@ namespace IxlaVo.AspNetCore.Services.Backup
             // After a successful delete, a folder left empty is removed too.
             if (await session.DeleteFile(lib, path.Replace(Path.DirectorySeparatorChar, '/'))) {
                 var seafiledir = TargetSeafileDir(path);
-                if ((await session.ListDirectory(lib, seafiledir)).Count == 0) {
+                if (seafiledir.Length > 0 && (await session.ListDirectory(lib, seafiledir)).Count == 0) {
                     await session.DeleteDirectory(lib, seafiledir);
                 }
 
@@ -88,10 +89,10 @@ namespace IxlaVo.AspNetCore.Services.Backup
 
         private async Task<bool> Download(SeafSession session, SeafLibrary lib, string path)
         {
-            // The local copy is deleted before downloading so the new file fully replaces it.
-            if (File.Exists(_env.WebRootPath + path)) File.Delete(_env.WebRootPath + path);
             Logger.LogDebug("Start downloading file {0} from library {1}", path, lib.Name);
             using (var stream = await session.DownloadFile(lib, path.Replace(Path.DirectorySeparatorChar, '/'))) {
+                // The local copy is deleted once the remote file is open so the new file fully replaces it.
+                if (File.Exists(_env.WebRootPath + path)) File.Delete(_env.WebRootPath + path);
                 var f = new FileInfo(_env.WebRootPath + path);
                 // Missing local folders are created so nested remote paths can be restored.
                 if (!f.Directory.Exists) {
@@ -136,7 +137,7 @@ namespace IxlaVo.AspNetCore.Services.Backup
         {
             // If the library is not found, an empty list is returned. That empty list makes backup
             // upload everything and restore delete everything when deletion is on.
-            if (await DefaultLibrary(_seafSession) is { } library)
+            if (_seafSession != null && await DefaultLibrary(_seafSession) is { } library)
                 return (await _seafSession.ListDirectory(library, targetdir))
                     .Where(x => x.Type == DirEntryType.File)
                     .Select(s => s.Name)
@@ -145,7 +146,7 @@ namespace IxlaVo.AspNetCore.Services.Backup
         }
         public async Task<IEnumerable<string>> GetFoldersAsync(string targetdir)
         {
-            if (await DefaultLibrary(_seafSession) is { } library) 
+            if (_seafSession != null && await DefaultLibrary(_seafSession) is { } library) 
                 return (await _seafSession.ListDirectory(library, targetdir))
                     .Where(x => x.Type == DirEntryType.Dir)
                     .Select(s => s.Name)
@@ -162,7 +163,7 @@ namespace IxlaVo.AspNetCore.Services.Backup
                 var lib = await DefaultLibrary(_seafSession);
                 // The target folder and file name are joined into a library path that starts with
                 // "/".
-                ret = await Upload(_seafSession, lib, "/" + targetdir + "/" + file);
+                ret = lib != null && await Upload(_seafSession, lib, "/" + targetdir + "/" + file);
             }
             return ret;
         }
@@ -172,7 +173,7 @@ namespace IxlaVo.AspNetCore.Services.Backup
             var ret = false;
             if (_seafSession != null) {
                 var lib = await DefaultLibrary(_seafSession);
-                ret = await Download(_seafSession, lib, "/" + targetdir + "/" + file);
+                ret = lib != null && await Download(_seafSession, lib, "/" + targetdir + "/" + file);
             }
             return ret;
         }
@@ -182,7 +183,7 @@ namespace IxlaVo.AspNetCore.Services.Backup
             var ret = false;
             if (_seafSession != null) {
                 var lib = await DefaultLibrary(_seafSession);
-                ret = await Delete(_seafSession, lib, "/" + targetdir + "/" + file);
+                ret = lib != null && await Delete(_seafSession, lib, "/" + targetdir + "/" + file);
             }
             return ret;
         }

@@ -29,7 +29,9 @@ namespace IxlaVo.AspNetCore.Services.Mail
 
         private void Store(MailConfiguration mailbox, MimeMessage msg, DateTime? dateToSend = null)
         {
-            var config = _keyValueRepo.GetValue<MailSenderConfig>(ConfigKey);
+            var config = _keyValueRepo.GetValue<MailSenderConfig>(ConfigKey) ?? new MailSenderConfig() { QueuePath = "eml", Enabled = true, RetrySeconds = 60 };
+            if (dateToSend.HasValue)
+                msg.Date = dateToSend.Value;
 
             // The queue path is relative to the content root; the folder is created on first use.
             var directory = new DirectoryInfo( Path.Combine(_env.ContentRootPath, config.QueuePath));

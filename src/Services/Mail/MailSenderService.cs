@@ -63,6 +63,8 @@ namespace IxlaVo.AspNetCore.Services.Mail
                                 _logger.LogWarning("Sending " + file.FullName);
 
                                 var msg = MimeMessage.Load(file.FullName);
+                                // A message dated later waits for a run after its send date.
+                                if (msg.Date > DateTimeOffset.Now) continue;
                                 await SendAsync(_mailConfiguration, msg);
 
                                 // Deleted only after a successful send, so a failed file stays
@@ -87,15 +89,15 @@ namespace IxlaVo.AspNetCore.Services.Mail
             {
                 var so = SecureSocketOptions.Auto;
 
-                // Port picks the TLS mode: 465 uses TLS from connect, 587 upgrades with STARTTLS
-                // if offered, other ports let MailKit decide.
+                // Port picks the TLS mode: 465 uses TLS from connect, 587 requires STARTTLS, other
+                // ports let MailKit decide.
                 switch (mailbox.Port)
                 {
                     case 25:
                         so = SecureSocketOptions.Auto;
                         break;
                     case 587:
-                        so = SecureSocketOptions.StartTlsWhenAvailable;
+                        so = SecureSocketOptions.StartTls;
                         break;
                     case 465:
                         so = SecureSocketOptions.SslOnConnect;
