@@ -265,18 +265,22 @@ namespace IxlaVo.AspNetCore.Tests
             var type = content.AddContentType(new ContentType { Slug = "events" + _id, Name = "Events", Enabled = true });
             var day = AddSchema(content, type.Id, "day", "date", 1);
             var at = AddSchema(content, type.Id, "at", "datetime", 2);
+            var fee = AddSchema(content, type.Id, "fee", "decimal", 3);
             var early = AddEntry(content, type.Id, "early" + _id);
             var late = AddEntry(content, type.Id, "late" + _id);
             content.AddOrUpdateElement(day.Id, early.Id, "01.02.2024");
             content.AddOrUpdateElement(day.Id, late.Id, "01.06.2024");
             content.AddOrUpdateElement(at.Id, early.Id, "01.02.2024 10:00:00");
             content.AddOrUpdateElement(at.Id, late.Id, "01.02.2024 18:30:00");
+            content.AddOrUpdateElement(fee.Id, early.Id, "1.4");
+            content.AddOrUpdateElement(fee.Id, late.Id, "1,2");
 
             var afterMarch = new FilterMaker().AddFilterGroup(new FilterGroup().AddIsGreaterThan("day", "01.03.2024", "date", null, "Day")).GetFilter();
             var beforeNoon = new FilterMaker().AddFilterGroup(new FilterGroup().AddIsLessThan("at", "01.02.2024 12:00:00", "datetime", null, "At")).AddOrderBy("day", "date", "Day").GetFilter();
 
             Assert.Equal(new[] { late.Id }, content.GetContents(type.Slug, afterMarch).Select(x => x.Id));
             Assert.Equal(new[] { early.Id }, content.GetContents(type.Slug, beforeNoon).Select(x => x.Id));
+            Assert.Equal(new[] { late.Id, early.Id }, content.GetContents(type.Slug, new FilterMaker().AddOrderBy("fee", "decimal", "Fee").GetFilter()).Select(x => x.Id));
         }
     }
 }

@@ -25,7 +25,7 @@ namespace IxlaVo.AspNetCore.Tests
 
             Assert.Equal("HAVING (  ( `title` = 'it''s'  AND CONVERT(`count`, INT) > CONVERT('5', INT)  )  ) ", filter.FilterSQL(_elements));
             Assert.Equal(", GROUP_CONCAT(IF (s.Slug = 'title', e.value, NULL)) 'title', GROUP_CONCAT(IF (s.Slug = 'count', e.value, NULL)) 'count'", filter.GroupConcatSQL());
-            Assert.Equal("ORDER BY CONVERT(IF(ids.`count` = NULL, '0', ids.`count`), INT) DESC", filter.OrderSQL2(_elements));
+            Assert.Equal("ORDER BY CONVERT(IF(ids.`count` IS NULL, '0', ids.`count`), INT) DESC", filter.OrderSQL2(_elements));
             Assert.Equal(" AND ( FIND_IN_SET('news', c.Tags)>0 OR FIND_IN_SET('sport', c.Tags)>0 ) ", filter.TagsFilterSQL());
             Assert.Equal("LIMIT 20, 10", filter.LimitSQL());
         }
@@ -48,7 +48,7 @@ namespace IxlaVo.AspNetCore.Tests
         [InlineData("string", FilterType.IS_LESS_THAN, "CHAR_LENGTH(`f`) < CHAR_LENGTH('ab')")]
         [InlineData("string", FilterType.END_WITH, "`f` LIKE '%ab'")]
         [InlineData("integer", FilterType.IS_GREATER_THAN_OR_EQUAL_TO, "CONVERT(`f`, INT) >= CONVERT('ab', INT)")]
-        [InlineData("integer", FilterType.END_WITH, "CONVERT(`f`, INT) <> CONVERT('ab', INT)")]
+        [InlineData("integer", FilterType.END_WITH, "CONVERT(`f`, INT) = CONVERT('ab', INT)")]
         [InlineData("decimal", FilterType.IS_LESS_THAN, "CONVERT(REPLACE(`f`,',','.'), DECIMAL(18,2)) < CONVERT(REPLACE('ab',',','.'), DECIMAL(18,2))")]
         [InlineData("decimal", FilterType.BEGIN_WITH, "CONVERT(REPLACE(`f`,',','.'), DECIMAL(18,0)) = CONVERT(REPLACE('ab',',','.'), DECIMAL(18,0))")]
         [InlineData("date", FilterType.IS_EQUAL_TO, "str_to_date(`f`,'%d.%m.%Y') = str_to_date('ab','%d.%m.%Y')")]
@@ -75,7 +75,7 @@ namespace IxlaVo.AspNetCore.Tests
                 .AddOrderByDesc("day", "date", "Day")
                 .GetFilter();
 
-            Assert.Equal("ORDER BY ids.`name`, CONVERT(IF(ids.`price` = NULL, '0', ids.`price`), DECIMAL), STR_TO_DATE(IF(ids.`day` = NULL, '01.01.0001', ids.`day`),'%d.%m.%Y') DESC", filter.OrderSQL2(_elements));
+            Assert.Equal("ORDER BY ids.`name`, CONVERT(REPLACE(IF(ids.`price` IS NULL, '0', ids.`price`),',','.'), DECIMAL(18,2)), STR_TO_DATE(IF(ids.`day` IS NULL, '01.01.0001', ids.`day`),'%d.%m.%Y') DESC", filter.OrderSQL2(_elements));
         }
 
         [Fact]

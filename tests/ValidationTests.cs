@@ -43,47 +43,55 @@ namespace IxlaVo.AspNetCore.Tests
 
             var required = factory.Create("string", "", Args("true", "", "", ""));
             var high = factory.Create("integer", "12", Args("", "", "10"));
+            var dotted = factory.Create("decimal", "3.5", Args("", "1", "10"));
 
             Assert.False(required.Validate());
             Assert.Equal("Обязательное поле", required.ValidationMessage);
             Assert.False(high.Validate());
             Assert.Equal("Value too high", high.ValidationMessage);
+            Assert.True(dotted.Validate());
         }
 
         [Fact]
         public void StringRules()
         {
-            Assert.Equal(new[] { "Required", "String too short", "String too long", "Invalid value", null }, Messages(
+            Assert.Equal(new[] { "Required", "String too short", "String too long", "Invalid value", null, null }, Messages(
                 ("string", "", Args("true", "", "", "")),
                 ("string", "ab", Args("", "3", "", "")),
                 ("string", "abcdef", Args("", "", "5", "")),
                 ("string", "12a", Args("", "", "", "^\\d+$")),
-                ("string", "123", Args("true", "1", "5", "^\\d+$"))));
+                ("string", "123", Args("true", "1", "5", "^\\d+$")),
+                ("string", null, Args("", "3", "5", "^\\d+$"))));
         }
 
         [Fact]
         public void NumberRules()
         {
-            Assert.Equal(new[] { "Invalid value", "Value too low", "Value too high", "Invalid value", null, "Value too low", "Value too high", null }, Messages(
+            Assert.Equal(new[] { "Invalid value", "Value too low", "Value too high", null, null, null, "Value too low", "Value too high", null, null, null }, Messages(
                 ("integer", "x", Args("", "", "")),
                 ("integer", "5", Args("", "10", "")),
                 ("integer", "12", Args("", "", "10")),
                 ("integer", "", Args("", "1", "")),
+                ("integer", "", Args("", "", "10")),
                 ("integer", "7", Args("true", "1", "10")),
                 ("decimal", "3.5", Args("", "4", "")),
                 ("decimal", "10.5", Args("", "", "10")),
-                ("decimal", "", Args("", "", ""))));
+                ("decimal", "", Args("", "", "")),
+                ("decimal", "", Args("", "1", "")),
+                ("decimal", "", Args("", "", "10"))));
         }
 
         [Fact]
         public void DateRules()
         {
-            Assert.Equal(new[] { "Invalid value", "Date too low", "Date too high", "Required", null }, Messages(
+            Assert.Equal(new[] { "Invalid value", "Date too low", "Date too high", "Required", null, null, null }, Messages(
                 ("date", "someday", Args("", "", "")),
                 ("date", "2020-01-01", Args("", "2021-01-01", "")),
                 ("datetime", "2022-01-01 10:00", Args("", "", "2021-12-31 23:59")),
                 ("datetime", "", Args("true", "", "")),
-                ("date", "2021-06-01", Args("true", "2021-01-01", "2021-12-31"))));
+                ("date", "2021-06-01", Args("true", "2021-01-01", "2021-12-31")),
+                ("date", "", Args("", "2021-01-01", "")),
+                ("datetime", "", Args("", "", "2021-12-31 23:59"))));
         }
 
         [Fact]

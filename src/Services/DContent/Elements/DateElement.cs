@@ -68,7 +68,7 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
                     valid = false;
                     ValidationMessage = Localizer["Required"];
                 }
-                else if(arg.Name == "min-date" && !string.IsNullOrEmpty(arg.Value) && DateTime.TryParse(arg.Value, out DateTime d1))
+                else if(arg.Name == "min-date" && !string.IsNullOrEmpty(Value) && !string.IsNullOrEmpty(arg.Value) && DateTime.TryParse(arg.Value, out DateTime d1))
                 {
                     if(DateTime.TryParse(Value, out DateTime d2))
                     {
@@ -84,7 +84,7 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
                         ValidationMessage = Localizer["Invalid value"];
                     }
                 }
-                else if (arg.Name == "max-date" && !string.IsNullOrEmpty(arg.Value) && DateTime.TryParse(arg.Value, out DateTime d3))
+                else if (arg.Name == "max-date" && !string.IsNullOrEmpty(Value) && !string.IsNullOrEmpty(arg.Value) && DateTime.TryParse(arg.Value, out DateTime d3))
                 {
                     if(DateTime.TryParse(Value, out DateTime d4))
                     {
@@ -163,7 +163,7 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
         
         public override string OrderValue(string fieldname)
         {
-            return "STR_TO_DATE(IF(ids." + fieldname + " = NULL, '01.01.0001', ids." + fieldname + "),'%d.%m.%Y')";
+            return "STR_TO_DATE(IF(ids." + fieldname + " IS NULL, '01.01.0001', ids." + fieldname + "),'%d.%m.%Y')";
         }
         
     }

@@ -110,17 +110,17 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
             break;
 
           case "min-value":
-            // An empty or unparsable limit disables the rule; continue moves on to the next arg.
-            if (string.IsNullOrEmpty(arg.Value) || !decimal.TryParse(arg.Value, out var minValue))
+            // An empty value, or an empty or unparsable limit, skips the rule; continue moves on to
+            // the next arg.
+            if (string.IsNullOrEmpty(Value) || string.IsNullOrEmpty(arg.Value) || !decimal.TryParse(arg.Value, out var minValue))
             {
               continue;
             }
 
             decimal numValue = decimal.MinValue;
-            // This parse uses Value without the dot-to-comma swap, so it can fail where the first
-            // check succeeded and then report "Invalid value". An empty Value also fails here, so
-            // an empty optional field with a min-value set is rejected.
-            if (decimal.TryParse(Value, out numValue))
+            // A value that fails as written is parsed with the dot-to-comma swap, as the first check
+            // does.
+            if (decimal.TryParse(Value, out numValue) || decimal.TryParse(Value.Replace(".", ","), out numValue))
             {
               if (numValue < minValue)
               {
@@ -136,15 +136,14 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
             break;
 
           case "max-value":
-            if (string.IsNullOrEmpty(arg.Value) || !decimal.TryParse(arg.Value, out var maxValue))
+            if (string.IsNullOrEmpty(Value) || string.IsNullOrEmpty(arg.Value) || !decimal.TryParse(arg.Value, out var maxValue))
             {
               continue;
             }
 
             decimal num2Value = decimal.MaxValue;
-            // Same as min-value: the raw Value is parsed, and an empty Value fails whenever
-            // max-value is set.
-            if (decimal.TryParse(Value, out num2Value))
+            // Same as min-value.
+            if (decimal.TryParse(Value, out num2Value) || decimal.TryParse(Value.Replace(".", ","), out num2Value))
             {
               if (num2Value > maxValue)
               {
@@ -241,7 +240,7 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
     {
       // The sort expression is prefixed with "ids.", so the query must give the content table the
       // alias ids.
-      return "CONVERT(IF(ids." + fieldname + " = NULL, '0', ids." + fieldname + "), DECIMAL)";
+      return "CONVERT(REPLACE(IF(ids." + fieldname + " IS NULL, '0', ids." + fieldname + "),',','.'), DECIMAL(18,2))";
     }
 
     /// <summary>

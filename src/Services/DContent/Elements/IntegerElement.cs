@@ -102,15 +102,15 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
             break;
 
           case "min-value":
-                // Limits are parsed as int; an empty or unparsable limit turns the rule off.
-                if (string.IsNullOrEmpty(arg.Value) || !int.TryParse(arg.Value, out var minValue))
+                // Limits are parsed as int; an empty value, or an empty or unparsable limit, turns the
+                // rule off.
+                if (string.IsNullOrEmpty(Value) || string.IsNullOrEmpty(arg.Value) || !int.TryParse(arg.Value, out var minValue))
                 {
                     continue;
                 }
 
                     long numValue = long.MinValue;
-                    // Value is parsed as long and compared with an int limit. An empty Value fails
-                    // this parse, so an optional empty field with a limit set is rejected.
+                    // Value is parsed as long and compared with an int limit.
                     if (long.TryParse(Value, out numValue))
                     {
                         if (numValue < minValue)
@@ -128,14 +128,13 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
 
 
           case "max-value":
-            if (string.IsNullOrEmpty(arg.Value) || !int.TryParse(arg.Value, out var maxValue))
+            if (string.IsNullOrEmpty(Value) || string.IsNullOrEmpty(arg.Value) || !int.TryParse(arg.Value, out var maxValue))
             {
               continue;
             }
 
 
                     long num2Value = long.MaxValue;
-                    // An empty Value also fails here whenever max-value is set.
                     if (long.TryParse(Value, out num2Value))
                     {
                         if (num2Value > maxValue)
@@ -200,8 +199,8 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
           str = "CONVERT(" + fieldname + ", INT) = CONVERT('" + value + "', INT)";
           break;
         case FilterType.END_WITH:
-          // END_WITH gives "not equal", unlike BEGIN_WITH, which gives "equal".
-          str = "CONVERT(" + fieldname + ", INT) <> CONVERT('" + value + "', INT)";
+          // END_WITH gives "equal", as BEGIN_WITH does.
+          str = "CONVERT(" + fieldname + ", INT) = CONVERT('" + value + "', INT)";
           break;
         case FilterType.IS_NULL:
           str = fieldname + " IS NULL";
@@ -227,9 +226,8 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
     /// <returns>SQL-выражение для сортировки значения элемента контента.</returns>
     public override string OrderValue(string fieldname)
     { 
-        // The query must alias the table as ids. "= NULL" is never true in SQL, so the '0' branch
-        // is never taken and NULLs are converted as they are.
-        return "CONVERT(IF(ids." + fieldname + " = NULL, '0', ids." + fieldname + "), INT)";
+        // The query must alias the table as ids. NULLs sort as 0.
+        return "CONVERT(IF(ids." + fieldname + " IS NULL, '0', ids." + fieldname + "), INT)";
     }
 
     /// <summary>

@@ -58,9 +58,8 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
                             continue;
                         }
 
-                        // If Value is null, this throws a NullReferenceException; an empty string
-                        // has length 0 and fails any min-length of 1 or more.
-                        if (Value.Length < minLength)
+                        // An empty value is left to "required".
+                        if (!string.IsNullOrEmpty(Value) && Value.Length < minLength)
                         {
                             result = false;
                             ValidationMessage = Localizer["String too short"];
@@ -74,7 +73,7 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
                         }
 
                         // Length counts UTF-16 code units, so one emoji counts as 2.
-                        if (Value.Length > maxLenght)
+                        if (Value?.Length > maxLenght)
                         {
                             result = false;
                             ValidationMessage = Localizer["String too long"];
@@ -84,7 +83,7 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
                     case "regex":
                         // The pattern is not anchored, so it can match any part of Value: "\d"
                         // accepts "a1b". An invalid pattern throws an ArgumentException.
-                        if (!string.IsNullOrEmpty(arg.Value) && !Regex.IsMatch(Value, arg.Value))
+                        if (!string.IsNullOrEmpty(arg.Value) && !string.IsNullOrEmpty(Value) && !Regex.IsMatch(Value, arg.Value))
                         {
                             result = false;
                             ValidationMessage = Localizer["Invalid value"];
