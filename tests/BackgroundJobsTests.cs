@@ -157,8 +157,10 @@ namespace IxlaVo.AspNetCore.Tests
         {
             using var app = new AppFactory();
             WriteImage(app, "big.jpg", 2000, 1000);
+            File.WriteAllText(Path.Combine(app.WebRoot, "img", "bad.jpg"), "not a picture");
             var images = app.Services.GetRequiredService<IImages>();
 
+            Assert.Null(images.Get("/img/bad.jpg"));
             Assert.Null(images.Get("/img/big.jpg"));
             var rebuild = Task.Run(images.Rebuild);
             for (var i = 0; !rebuild.IsCompleted; i++)
@@ -168,7 +170,9 @@ namespace IxlaVo.AspNetCore.Tests
             }
 
             await rebuild;
-            Assert.Contains(".webp 1920w", images.Get("/img/big.jpg").ImgSrcSet);
+            var big = images.Get("/img/big.jpg");
+            Assert.Contains(".webp 1920w", big.ImgSrcSet);
+            Assert.StartsWith($"<source srcset=\"/siteimages/{big.Slug}/1920.webp\" media=\"(min-width: 1920px)\">", big.PictureTag);
         }
 
         [Fact]

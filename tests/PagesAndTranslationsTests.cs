@@ -43,9 +43,14 @@ namespace IxlaVo.AspNetCore.Tests
             Assert.Equal(new[] { 2, 0 }, pages.GetUrlStatus(footer.Id, new[] { about, "/other" }).Values);
             Assert.Equal(banner.Id, pages.Search("zebra" + _id).Single().Id);
             Assert.Equal(footer.Id, pages.Search("footer" + _id, about).Single().Id);
+            Assert.Null(pages.Get(banner.Id, about));
+            Assert.Null(pages.Get("missing" + _id, about));
 
+            pages.AddOrUpdate(new RawContent { Id = banner.Id, Slug = "banner" + _id, Description = "Welcome banner", Url = "*", HtmlValue = "<b>lion</b>", Place = 1 });
+            Assert.Equal("<b>lion</b>", pages.GetPageContent(about)["banner" + _id].Html);
             pages.Remove(banner.Id);
             Assert.Empty(pages.GetContents().Where(x => x.Id == banner.Id));
+            Assert.DoesNotContain("banner" + _id, pages.GetPageContent(about).Keys);
         }
 
         [Fact]

@@ -62,9 +62,10 @@ namespace IxlaVo.AspNetCore.Services.Images
         /// </summary>
         private static HashSet<SiteImage> _images;
 
-        public SiteImageRepository(IWebHostEnvironment host, IMemoryCache cache, IOptions<SiteImagesConfiguration> config)
+        public SiteImageRepository(IWebHostEnvironment host, IMemoryCache cache, IOptions<SiteImagesConfiguration> config, ILogger<SiteImageRepository> logger)
         {
             _host = host;
+            _logger = logger;
             _cache = cache;
             _config = config.Value;
             // Storage is configured with forward slashes and is made relative to the web root for
@@ -91,8 +92,9 @@ namespace IxlaVo.AspNetCore.Services.Images
 
         /// <summary>
         /// Builds markup from the WebP files in a slug folder; each file name must be a plain
-        /// integer width or parsing throws. Widths are sorted ascending, and an absent folder gives
-        /// an empty string.
+        /// integer width or parsing throws. Widths are sorted ascending (picture sources descending,
+        /// so the first min-width that fits is the widest), and an absent folder gives an empty
+        /// string.
         /// </summary>
         private string BuildSet(string path, string tag)
         {
@@ -129,7 +131,7 @@ namespace IxlaVo.AspNetCore.Services.Images
                             break;
 
                         case "picture":
-                            result += $"<source srcset=\"{relativePath}\" media=\"(min-width: {sIzes.ElementAt(x)}px)\">";
+                            result = $"<source srcset=\"{relativePath}\" media=\"(min-width: {sIzes.ElementAt(x)}px)\">" + result;
                             break;
                     }
                 }
@@ -147,7 +149,7 @@ namespace IxlaVo.AspNetCore.Services.Images
             var fileInfo = new FileInfo(_host.WebRootPath + path.Replace('/', Path.DirectorySeparatorChar));
             if (!fileInfo.Exists)
                 return await Task.FromResult<SiteImage>(null);
-            var image = new MagickImage(fileInfo);
+            using var image = new MagickImage(fileInfo);
             var size = image.Width;
             var slug = ShortId.Generate(new GenerationOptions { Length = 8, UseNumbers = true, UseSpecialCharacters = false });
             var dest = Path.Combine(StoragePath, slug);
@@ -163,7 +165,7 @@ namespace IxlaVo.AspNetCore.Services.Images
                 var filename = Path.Combine(dest, $"{sz}.webp");
                 if (File.Exists(filename))
                     File.Delete(filename);
-                var newImage = new MagickImage(fileInfo);
+                using var newImage = new MagickImage(fileInfo);
                 newImage.Format = MagickFormat.WebP;
                 newImage.Settings.SetDefine(MagickFormat.WebP, "lossless", "false");
                 var newHeight = newImage.Height;
@@ -251,13 +253,21 @@ namespace IxlaVo.AspNetCore.Services.Images
             {
                 if(string.IsNullOrEmpty(x.Slug))
                 {
-                    var y = await AddOrUpdate(x.Path);
-                    if (y != null)
+                    // An image that cannot be read is logged and stays pending; the rest go on.
+                    try
                     {
-                        x.Slug = y.Slug;
-                        x.ImgSrcSet = y.ImgSrcSet;
-                        x.BackgroundSet = y.BackgroundSet;
-                        x.PictureTag = y.PictureTag;
+                        var y = await AddOrUpdate(x.Path);
+                        if (y != null)
+                        {
+                            x.Slug = y.Slug;
+                            x.ImgSrcSet = y.ImgSrcSet;
+                            x.BackgroundSet = y.BackgroundSet;
+                            x.PictureTag = y.PictureTag;
+                        }
+                    }
+                    catch (MagickException e)
+                    {
+                        _logger?.LogError($"Can't build image {x.Path}: {e.Message}");
                     }
                 }
                 _logger?.LogWarning($"Update image: {x.Path} to folder {x.Slug}");

@@ -10,6 +10,8 @@ using Microsoft.Extensions.Options;
 using IxlaVo.AspNetCore.Interfaces;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.AspNetCore.Localization;
+using Microsoft.Extensions.Primitives;
+using System.Threading;
 
 namespace IxlaVo.AspNetCore.Services.RawContent
 {
@@ -101,10 +103,11 @@ namespace IxlaVo.AspNetCore.Services.RawContent
 
                     if(_cache != null)
                     {
-                        // Key is "rawhtml.{lang}.{url}", e.g. "rawhtml.en./about". Only the set
-                        // for content.Url is cleared; sets cached under other urls stay as they
-                        // are.
+                        // Key is "rawhtml.{lang}.{url}", e.g. "rawhtml.en./about". Sets cached
+                        // under other urls merge "*" rows, so every set expires with the token.
                         _cache.Remove("rawhtml." + Lang + "." + content.Url);
+                        _cache.Get<CancellationTokenSource>("rawhtml")?.Cancel();
+                        _cache.Remove("rawhtml");
                     }
 
                     return _db.RawContents.Include(s => s.PageContents).FirstOrDefault(x => x.Id == rawContent.Id);
@@ -192,6 +195,8 @@ namespace IxlaVo.AspNetCore.Services.RawContent
                 if(_cache != null)
                 {
                     _cache.Remove("rawhtml." + Lang + "." + v.Url);
+                    _cache.Get<CancellationTokenSource>("rawhtml")?.Cancel();
+                    _cache.Remove("rawhtml");
                 }
             }
         }
@@ -200,6 +205,7 @@ namespace IxlaVo.AspNetCore.Services.RawContent
         {
             var raw = _db.RawContents.FirstOrDefault(x => x.Id == id);
             var page = _db.PageContents.FirstOrDefault(x => x.RawContentId == id && x.Url == url);
+            if (raw == null || page == null) return null;
             raw.Place = page.Place;
             raw.HtmlValue = page.Html;
             raw.Url = page.Url;
@@ -209,7 +215,9 @@ namespace IxlaVo.AspNetCore.Services.RawContent
         public Models.RawContent Get(string slug, string url)
         {
             var raw = _db.RawContents.FirstOrDefault(x => x.Slug == slug && x.Lang == Lang);
+            if (raw == null) return null;
             var page = _db.PageContents.FirstOrDefault(x => x.RawContentId == raw.Id && x.Url == url);
+            if (page == null) return null;
             raw.Place = page.Place;
             raw.HtmlValue = page.Html;
             raw.Url = page.Url;
@@ -233,8 +241,8 @@ namespace IxlaVo.AspNetCore.Services.RawContent
             
             if (_cache != null)
             {
-                // Stored with no expiry; it stays until one of the Remove calls clears this key.
-                _cache.Set($"rawhtml.{Lang}.{url}", dic);
+                // Stored until a fragment is saved or removed, which cancels the shared token.
+                _cache.Set($"rawhtml.{Lang}.{url}", dic, new CancellationChangeToken(_cache.GetOrCreate("rawhtml", e => new CancellationTokenSource()).Token));
             }
 
             return dic;
