@@ -1,5 +1,8 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading.Tasks;
+using IxlaVo.AspNetCore.Extensions.Localization;
 using IxlaVo.AspNetCore.Models;
 using IxlaVo.AspNetCore.Services.KeyValue;
 using IxlaVo.AspNetCore.Services.Localizer;
@@ -119,7 +122,7 @@ namespace IxlaVo.AspNetCore.Tests
 
             Assert.Equal(string.Empty, translations.GetValue("Hello" + _id));
             Assert.Empty(translations.GetResources());
-            Assert.Empty(kept);
+            Assert.Equal(new[] { "Bye" + _id }, kept.Select(x => x.Key));
             Assert.Empty(translations.Export());
         }
 
@@ -138,6 +141,9 @@ namespace IxlaVo.AspNetCore.Tests
             Assert.Equal("Добро пожаловать, Anna" + _id, localizer[key, "Anna"].Value);
             Assert.False(localizer[key].ResourceNotFound);
             Assert.Contains(Get<IStringLocalizerFactory>(scope).Create(null).GetAllStrings(false), x => x.Name == key);
+            Assert.True(((DbStringLocalizer)localizer).WithCulture(new CultureInfo("en"))[key].ResourceNotFound);
+            Assert.Null(CultureInfo.DefaultThreadCurrentCulture);
+            Parallel.For(0, 100, i => Assert.Contains(Get<IStringLocalizerFactory>(scope).Create(null).GetAllStrings(false), x => x.Name == key));
         }
 
         [Fact]

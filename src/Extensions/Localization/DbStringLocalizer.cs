@@ -11,20 +11,23 @@ using System.Linq;
 namespace IxlaVo.AspNetCore.Extensions.Localization
 {
     /// <summary>
-    /// Looks up interface strings for CultureInfo.CurrentCulture in the database and caches each
-    /// lookup for 30 days.
+    /// Looks up interface strings for its culture (from WithCulture, else CultureInfo.CurrentCulture)
+    /// in the database and caches each lookup for 30 days.
     /// </summary>
     public class DbStringLocalizer : IStringLocalizer
     {
         private readonly LocalizationDbContext _db;
         private readonly IMemoryCache _cache;
+        private readonly CultureInfo _culture;
 
         public DbStringLocalizer(
             LocalizationDbContext db,
-            IMemoryCache cache)
+            IMemoryCache cache,
+            CultureInfo culture = null)
         {
             _db = db;
             _cache = cache;
+            _culture = culture;
         }
 
         public LocalizedString this[string name]
@@ -51,20 +54,19 @@ namespace IxlaVo.AspNetCore.Extensions.Localization
 
         public IStringLocalizer WithCulture(CultureInfo culture)
         {
-            CultureInfo.DefaultThreadCurrentCulture = culture;
-            return new DbStringLocalizer(_db, _cache);
+            return new DbStringLocalizer(_db, _cache, culture);
         }
 
         public IEnumerable<LocalizedString> GetAllStrings(bool includeAncestorCultures)
         {
             if (_cache == null) return ReadAllStrings(includeAncestorCultures);
             
-            var key = $"localization-{includeAncestorCultures.ToString().ToLower()}";
+            var key = $"localization-{(_culture ?? CultureInfo.CurrentCulture).Name}-{includeAncestorCultures.ToString().ToLower()}";
 
             IEnumerable<LocalizedString> localizations = null;
             if (!_cache.TryGetValue(key, out localizations))
             {
-                localizations = ReadAllStrings(includeAncestorCultures);
+                localizations = ReadAllStrings(includeAncestorCultures).ToList();
 
                 if (_cache != null)
                     _cache.Set(key, localizations, new MemoryCacheEntryOptions().SetAbsoluteExpiration(TimeSpan.FromDays(30)));
@@ -75,7 +77,7 @@ namespace IxlaVo.AspNetCore.Extensions.Localization
         private IEnumerable<LocalizedString> ReadAllStrings(bool includeAncestorCultures)
         {
             // This is a deferred query, so it runs each time the result is enumerated.
-            var result = _db.Resources.Include(r => r.Culture).Where(r => r.Culture.Name == CultureInfo.CurrentCulture.Name)
+            var result = _db.Resources.Include(r => r.Culture).Where(r => r.Culture.Name == (_culture ?? CultureInfo.CurrentCulture).Name)
                             .Select(r => new LocalizedString(r.Key, r.Value));
             return result;
         }
@@ -86,7 +88,7 @@ namespace IxlaVo.AspNetCore.Extensions.Localization
 
             // The culture name is part of the key so cultures don't collide. A null result is
             // cached too, so a translation added later stays missing until the entry expires.
-            var cultureKey = $"{CultureInfo.CurrentCulture.Name}.{name}";
+            var cultureKey = $"{(_culture ?? CultureInfo.CurrentCulture).Name}.{name}";
             if (!_cache.TryGetValue($"localization.{cultureKey}", out string value))
             {
                 value = ReadString(name);
@@ -98,7 +100,7 @@ namespace IxlaVo.AspNetCore.Extensions.Localization
         private string ReadString(string name)
         {
             var value = _db.Resources.Include(r => r.Culture)
-                .Where(r => r.Culture.Name == CultureInfo.CurrentCulture.Name && r.Key == name).FirstOrDefault()?.Value;
+                .Where(r => r.Culture.Name == (_culture ?? CultureInfo.CurrentCulture).Name && r.Key == name).FirstOrDefault()?.Value;
             return value;
         }
     }

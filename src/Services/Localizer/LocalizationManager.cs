@@ -53,7 +53,7 @@ namespace IxlaVo.AspNetCore.Services.Localizer
             if (_memoryCache != null)
             {
                 _memoryCache.Remove(GlobalKey); // Delete the old key
-                _memoryCache.Set(GlobalKey, value); // Set new key
+                _memoryCache.Set(GlobalKey, value.Trim()); // Set new key
             }
 
             // Keys are matched after trimming, so " Title" and "Title" update the same row.
@@ -74,6 +74,9 @@ namespace IxlaVo.AspNetCore.Services.Localizer
                 _db.Update(k);
             }
             _db.SaveChanges();
+            // The lists that GetAllStrings caches are read again.
+            _memoryCache?.Remove("localization-" + CultureInfo.CurrentCulture.Name + "-false");
+            _memoryCache?.Remove("localization-" + CultureInfo.CurrentCulture.Name + "-true");
         }
 
         public IQueryable<String> GetKeys() => _db.Resources.OrderBy(x => x.Key).Select(s => s.Key).Distinct();
@@ -97,6 +100,8 @@ namespace IxlaVo.AspNetCore.Services.Localizer
                 }
                 _db.Remove(r);
                 _db.SaveChanges();
+                _memoryCache?.Remove("localization-" + CultureInfo.CurrentCulture.Name + "-false");
+                _memoryCache?.Remove("localization-" + CultureInfo.CurrentCulture.Name + "-true");
             }
         }
 
@@ -176,7 +181,7 @@ namespace IxlaVo.AspNetCore.Services.Localizer
 
         /// <summary>
         /// Returns the items that already exist and were not replaced. All writes share one
-        /// transaction, so any exception rolls back every item.
+        /// transaction, so any exception rolls back every item, and then every item is returned.
         /// </summary>
         public IEnumerable<ResourceItem> Import(IEnumerable<ResourceItem> data, bool replace)
         {
@@ -230,10 +235,13 @@ namespace IxlaVo.AspNetCore.Services.Localizer
                         _db.SaveChanges();
                     }
                     transaction.Commit();
+                    _memoryCache?.Remove("localization-" + CultureInfo.CurrentCulture.Name + "-false");
+                    _memoryCache?.Remove("localization-" + CultureInfo.CurrentCulture.Name + "-true");
                 }
                 catch (Exception)
                 {
                     transaction.Rollback();
+                    failed = data.ToList();
                 }
             }
             return failed;
