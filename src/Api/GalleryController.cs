@@ -22,12 +22,13 @@ namespace IxlaVo.AspNetCore.Api
         [HttpGet()]
         public IActionResult Get(string search = "", int page = 1, int pagelen = 10)
         {
-            // The total counts the images that the search matches, so "more" is relative to them.
-            int total = _gallery.GetAllImages().Count(x => string.IsNullOrEmpty(search) || x.Slug.Contains(search) || (x.Description != null && x.Description.Contains(search)));
-            // Paging is 1-based: page 2 with pagelen 10 skips 10. Search is a case-sensitive
-            // substring match on slug or description.
-            var items = string.IsNullOrEmpty(search) ? _gallery.GetAllImages().OrderBy(x => x.Slug).Skip((page - 1) * pagelen).Take(pagelen)
-                : _gallery.GetAllImages().Where(x => x.Slug.Contains(search) || (x.Description != null && x.Description.Contains(search))).OrderBy(x => x.Slug).Skip((page - 1) * pagelen).Take(pagelen);
+            // Search is a case-sensitive substring match on slug or description. The total counts
+            // the images that it matches, so "more" is relative to them.
+            var found = string.IsNullOrEmpty(search) ? _gallery.GetAllImages()
+                : _gallery.GetAllImages().Where(x => x.Slug.Contains(search) || (x.Description != null && x.Description.Contains(search)));
+            int total = found.Count();
+            // Paging is 1-based: page 2 with pagelen 10 skips 10.
+            var items = found.OrderBy(x => x.Slug).Skip((page - 1) * pagelen).Take(pagelen);
             return new ObjectResult(new
             {
                 items = items.Select(s => new { url = s.Slug, name = string.IsNullOrEmpty(s.Description) ? s.Slug : s.Description }),

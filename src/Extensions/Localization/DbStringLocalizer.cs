@@ -30,6 +30,13 @@ namespace IxlaVo.AspNetCore.Extensions.Localization
             _culture = culture;
         }
 
+        private CultureInfo TargetCulture => _culture ?? CultureInfo.CurrentCulture;
+
+        /// <summary>
+        /// The cache key of GetAllStrings' list for a culture.
+        /// </summary>
+        internal static string AllStringsKey(string cultureName, bool includeAncestorCultures) => $"localization-{cultureName}-{includeAncestorCultures.ToString().ToLower()}";
+
         public LocalizedString this[string name]
         {
             get
@@ -61,7 +68,7 @@ namespace IxlaVo.AspNetCore.Extensions.Localization
         {
             if (_cache == null) return ReadAllStrings(includeAncestorCultures);
             
-            var key = $"localization-{(_culture ?? CultureInfo.CurrentCulture).Name}-{includeAncestorCultures.ToString().ToLower()}";
+            var key = AllStringsKey(TargetCulture.Name, includeAncestorCultures);
 
             IEnumerable<LocalizedString> localizations = null;
             if (!_cache.TryGetValue(key, out localizations))
@@ -77,7 +84,7 @@ namespace IxlaVo.AspNetCore.Extensions.Localization
         private IEnumerable<LocalizedString> ReadAllStrings(bool includeAncestorCultures)
         {
             // This is a deferred query, so it runs each time the result is enumerated.
-            var result = _db.Resources.Include(r => r.Culture).Where(r => r.Culture.Name == (_culture ?? CultureInfo.CurrentCulture).Name)
+            var result = _db.Resources.Include(r => r.Culture).Where(r => r.Culture.Name == TargetCulture.Name)
                             .Select(r => new LocalizedString(r.Key, r.Value));
             return result;
         }
@@ -88,7 +95,7 @@ namespace IxlaVo.AspNetCore.Extensions.Localization
 
             // The culture name is part of the key so cultures don't collide. A null result is
             // cached too, so a translation added later stays missing until the entry expires.
-            var cultureKey = $"{(_culture ?? CultureInfo.CurrentCulture).Name}.{name}";
+            var cultureKey = $"{TargetCulture.Name}.{name}";
             if (!_cache.TryGetValue($"localization.{cultureKey}", out string value))
             {
                 value = ReadString(name);
@@ -100,7 +107,7 @@ namespace IxlaVo.AspNetCore.Extensions.Localization
         private string ReadString(string name)
         {
             var value = _db.Resources.Include(r => r.Culture)
-                .Where(r => r.Culture.Name == (_culture ?? CultureInfo.CurrentCulture).Name && r.Key == name).FirstOrDefault()?.Value;
+                .Where(r => r.Culture.Name == TargetCulture.Name && r.Key == name).FirstOrDefault()?.Value;
             return value;
         }
     }

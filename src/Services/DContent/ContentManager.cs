@@ -597,8 +597,8 @@ namespace IxlaVo.AspNetCore.Services.DContent
                 }
                 else
                 {
-                    db.Execute("UPDATE Elements SET Value = @value WHERE Id = @id", new { value = schema.ParseValue(value), id = e.Id });
                     e.Value = schema.ParseValue(value);
+                    db.Execute("UPDATE Elements SET Value = @value WHERE Id = @id", new { value = e.Value, id = e.Id });
                 }
             }
             return e;

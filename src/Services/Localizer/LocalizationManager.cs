@@ -74,9 +74,17 @@ namespace IxlaVo.AspNetCore.Services.Localizer
                 _db.Update(k);
             }
             _db.SaveChanges();
-            // The lists that GetAllStrings caches are read again.
-            _memoryCache?.Remove("localization-" + CultureInfo.CurrentCulture.Name + "-false");
-            _memoryCache?.Remove("localization-" + CultureInfo.CurrentCulture.Name + "-true");
+            ForgetAllStrings();
+        }
+
+        /// <summary>
+        /// Drops the lists that DbStringLocalizer.GetAllStrings caches for the current culture, so
+        /// they are read again.
+        /// </summary>
+        private void ForgetAllStrings()
+        {
+            _memoryCache?.Remove(DbStringLocalizer.AllStringsKey(CultureInfo.CurrentCulture.Name, false));
+            _memoryCache?.Remove(DbStringLocalizer.AllStringsKey(CultureInfo.CurrentCulture.Name, true));
         }
 
         public IQueryable<String> GetKeys() => _db.Resources.OrderBy(x => x.Key).Select(s => s.Key).Distinct();
@@ -100,8 +108,7 @@ namespace IxlaVo.AspNetCore.Services.Localizer
                 }
                 _db.Remove(r);
                 _db.SaveChanges();
-                _memoryCache?.Remove("localization-" + CultureInfo.CurrentCulture.Name + "-false");
-                _memoryCache?.Remove("localization-" + CultureInfo.CurrentCulture.Name + "-true");
+                ForgetAllStrings();
             }
         }
 
@@ -235,8 +242,7 @@ namespace IxlaVo.AspNetCore.Services.Localizer
                         _db.SaveChanges();
                     }
                     transaction.Commit();
-                    _memoryCache?.Remove("localization-" + CultureInfo.CurrentCulture.Name + "-false");
-                    _memoryCache?.Remove("localization-" + CultureInfo.CurrentCulture.Name + "-true");
+                    ForgetAllStrings();
                 }
                 catch (Exception)
                 {

@@ -29,7 +29,7 @@ namespace IxlaVo.AspNetCore.Services.Mail
 
         private void Store(MailConfiguration mailbox, MimeMessage msg, DateTime? dateToSend = null)
         {
-            var config = _keyValueRepo.GetValue<MailSenderConfig>(ConfigKey) ?? new MailSenderConfig() { QueuePath = "eml", Enabled = true, RetrySeconds = 60 };
+            var config = _keyValueRepo.GetValue<MailSenderConfig>(ConfigKey) ?? MailSenderConfig.Default;
             if (dateToSend.HasValue)
                 msg.Date = dateToSend.Value;
 

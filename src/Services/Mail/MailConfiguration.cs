@@ -20,5 +20,10 @@ namespace IxlaVo.AspNetCore.Services.Mail
         public string QueuePath { get; set; }
         public bool Enabled { get; set; }
         public int RetrySeconds { get; set; }
+
+        /// <summary>
+        /// What the sender seeds when nothing is stored: folder "eml", enabled, 60 seconds.
+        /// </summary>
+        public static MailSenderConfig Default => new MailSenderConfig { QueuePath = "eml", Enabled = true, RetrySeconds = 60 };
     }
 }

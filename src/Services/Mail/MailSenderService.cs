@@ -41,7 +41,7 @@ namespace IxlaVo.AspNetCore.Services.Mail
                 // With no stored config, defaults are seeded: folder "eml", enabled, 60 seconds.
                 if (msc == null)
                 {
-                    msc = new MailSenderConfig() { QueuePath = "eml", Enabled = true, RetrySeconds = 60 };
+                    msc = MailSenderConfig.Default;
                     _keys.AddOrUpdate<MailSenderConfig>("mailsender", msc);
                 }
 
@@ -60,11 +60,11 @@ namespace IxlaVo.AspNetCore.Services.Mail
                             // rest of the batch.
                             try
                             {
-                                _logger.LogWarning("Sending " + file.FullName);
-
                                 var msg = MimeMessage.Load(file.FullName);
                                 // A message dated later waits for a run after its send date.
                                 if (msg.Date > DateTimeOffset.Now) continue;
+
+                                _logger.LogWarning("Sending " + file.FullName);
                                 await SendAsync(_mailConfiguration, msg);
 
                                 // Deleted only after a successful send, so a failed file stays

@@ -106,8 +106,7 @@ namespace IxlaVo.AspNetCore.Services.RawContent
                         // Key is "rawhtml.{lang}.{url}", e.g. "rawhtml.en./about". Sets cached
                         // under other urls merge "*" rows, so every set expires with the token.
                         _cache.Remove("rawhtml." + Lang + "." + content.Url);
-                        _cache.Get<CancellationTokenSource>("rawhtml")?.Cancel();
-                        _cache.Remove("rawhtml");
+                        ExpirePageSets();
                     }
 
                     return _db.RawContents.Include(s => s.PageContents).FirstOrDefault(x => x.Id == rawContent.Id);
@@ -195,8 +194,7 @@ namespace IxlaVo.AspNetCore.Services.RawContent
                 if(_cache != null)
                 {
                     _cache.Remove("rawhtml." + Lang + "." + v.Url);
-                    _cache.Get<CancellationTokenSource>("rawhtml")?.Cancel();
-                    _cache.Remove("rawhtml");
+                    ExpirePageSets();
                 }
             }
         }
@@ -222,6 +220,15 @@ namespace IxlaVo.AspNetCore.Services.RawContent
             raw.HtmlValue = page.Html;
             raw.Url = page.Url;
             return raw;
+        }
+
+        /// <summary>
+        /// Cancels the token that every cached page set was stored with.
+        /// </summary>
+        private void ExpirePageSets()
+        {
+            _cache.Get<CancellationTokenSource>("rawhtml")?.Cancel();
+            _cache.Remove("rawhtml");
         }
 
         private Dictionary<string, RawHtmlElement> ReadPageContent(string url)
