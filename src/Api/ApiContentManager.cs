@@ -51,8 +51,7 @@ namespace IxlaVo.AspNetCore.Api
         {
             var category = _category.Get(slug);
             if (category == null) return null;
-            var list = GetApiElement(category, true, includeSchema, offset, count, limits);
-            return list;
+            return GetApiElement(category, true, includeSchema, offset, count, limits);
         }
 
         public Content Content(string categorySlug, string slug, IEnumerable<Limit> limits = null)

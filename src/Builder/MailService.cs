@@ -26,7 +26,7 @@ namespace IxlaVo.AspNetCore.Builder
                 {
                     // Falls back to a 60-second retry interval when no mail sender configuration
                     // is stored.
-                    mailer.EverySeconds = conf == null ? 60 : conf.RetrySeconds;
+                    mailer.EverySeconds = conf == null ? MailSenderConfig.Default.RetrySeconds : conf.RetrySeconds;
                     mailer.StartAsync(default(CancellationToken));
                 }, 0);
             });

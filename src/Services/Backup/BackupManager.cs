@@ -101,8 +101,7 @@ namespace IxlaVo.AspNetCore.Services.Backup
                 var directories = await _remote.GetFoldersAsync(_directory);
 
                 // Отправляем локальные файлы на сервер если их нет там
-                IEnumerable<string> remotefiles = new List<string>();
-                remotefiles = await _remote.GetFilesAsync(_directory);
+                var remotefiles = await _remote.GetFilesAsync(_directory);
                 // Left join on file name: only local files with no remote file of the same name are
                 // uploaded. Files present on both sides are never compared or replaced, and only the
                 // top folder is listed, whatever the recursive flag says.
@@ -165,10 +164,9 @@ namespace IxlaVo.AspNetCore.Services.Backup
 
                 if (_delete) {
                     // Если имеется флаг удалить, то удаляем локальные файлы которых нет на сервере.
-                    IEnumerable<string> remotefiles = new List<string>();
                     // Listed after downloading, so every remote file is already local and is matched
                     // here.
-                    remotefiles = await _remote.GetFilesAsync(_directory);
+                    var remotefiles = await _remote.GetFilesAsync(_directory);
                     var filestodelete = from l in _sourcedir.EnumerateFiles()
                                         join r in remotefiles on l.Name equals r into grp
                                         from g in grp.DefaultIfEmpty()

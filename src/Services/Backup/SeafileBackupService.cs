@@ -34,7 +34,7 @@ namespace IxlaVo.AspNetCore.Services.Backup
         /// Queue strips this prefix from full paths, so it must match the enumerated FullName
         /// exactly, or the paths keep the root.
         /// </summary>
-        private string LogPath => Path.Combine(_env.WebRootPath, "filelog") as string;
+        private string LogPath => Path.Combine(_env.WebRootPath, "filelog");
         public bool InProgress { get; private set; }
 
         public SeafileBackupService(IServiceProvider sp, IConfiguration configuration,  Microsoft.AspNetCore.Hosting.IHostingEnvironment env) 
@@ -162,7 +162,7 @@ namespace IxlaVo.AspNetCore.Services.Backup
                 return;
             var url = new Uri(_seafile.Url, UriKind.Absolute);
             var username = _seafile.Login;
-            char[] password = _seafile.Password.ToCharArray() as char[];
+            char[] password = _seafile.Password.ToCharArray();
             var processingfile = string.Empty;
             try
             {

@@ -413,7 +413,15 @@ namespace IxlaVo.AspNetCore.Services.DContent
 
         public IQueryable<Content> Search(string text, long contentTypeId)
         {
-            string sText = "\n                SELECT c.* FROM Contents AS c\n                JOIN Elements e on c.Id = e.ContentId\n                JOIN ContentTypes AS t on c.ContentTypeId = t.Id\n                WHERE c.ContentTypeId = {0} AND MATCH(e.Value) AGAINST({1} IN BOOLEAN MODE)\n                UNION\n                SELECT c.* FROM Contents AS c\n                JOIN ContentTypes AS t on c.ContentTypeId = t.Id\n                WHERE c.ContentTypeId = {0} AND MATCH(c.Description, c.Tags) AGAINST({1} IN BOOLEAN MODE)";
+            string sText = @"
+                SELECT c.* FROM Contents AS c
+                JOIN Elements e on c.Id = e.ContentId
+                JOIN ContentTypes AS t on c.ContentTypeId = t.Id
+                WHERE c.ContentTypeId = {0} AND MATCH(e.Value) AGAINST({1} IN BOOLEAN MODE)
+                UNION
+                SELECT c.* FROM Contents AS c
+                JOIN ContentTypes AS t on c.ContentTypeId = t.Id
+                WHERE c.ContentTypeId = {0} AND MATCH(c.Description, c.Tags) AGAINST({1} IN BOOLEAN MODE)";
             var qContent = _db.Contents.FromSqlRaw(sText, contentTypeId, text.AsFullTextSearchParameter());
 
             var qTags = _db.Contents.Where(x => x.ContentTypeId == contentTypeId && x.Slug == text);
@@ -717,7 +725,7 @@ namespace IxlaVo.AspNetCore.Services.DContent
                                     var content = db.Query<Content>("SELECT * FROM Contents WHERE ContentTypeId = @contentType AND Slug = @slug", new { contentType = ct.Id, slug = c_slug }, transaction).SingleOrDefault();
                                     if(content == null)
                                     {
-                                        var sql = $"INSERT INTO Contents (Slug, ContentTypeId, Description, Enabled, Tags, Seo) VALUES (@slug, @contentTypeId, @description, @enabled, @tags, @seo); SELECT * FROM Contents WHERE Id = LAST_INSERT_ID()";
+                                        var sql = "INSERT INTO Contents (Slug, ContentTypeId, Description, Enabled, Tags, Seo) VALUES (@slug, @contentTypeId, @description, @enabled, @tags, @seo); SELECT * FROM Contents WHERE Id = LAST_INSERT_ID()";
                                         content = db.Query<Content>(sql, new { slug = c_slug, contentTypeId = ct.Id, description = "", enabled = true, tags = tags ?? "", seo = "" }, transaction).SingleOrDefault();                                        
                                     }                                                                        
                                     
@@ -729,7 +737,7 @@ namespace IxlaVo.AspNetCore.Services.DContent
 
                                     db.Execute("DELETE FROM Elements WHERE ContentId = @contentId AND Lang = @lang", new { contentId = content.Id, lang = CurrentLanguage }, transaction);
 
-                                    var sqlElement = $"INSERT INTO Elements (SchemaId, ContentId, Lang, Value) VALUES (@SchemaId, @ContentId, @Lang, @Value);";
+                                    var sqlElement = "INSERT INTO Elements (SchemaId, ContentId, Lang, Value) VALUES (@SchemaId, @ContentId, @Lang, @Value);";
                                     foreach (var item in result_q)
                                     {
                                         db.Execute(sqlElement, new
@@ -737,7 +745,7 @@ namespace IxlaVo.AspNetCore.Services.DContent
                                             SchemaId = item.schema.Id,
                                             ContentId = content.Id,
                                             Lang = CurrentLanguage,
-                                            Value = item.value == null ? "" : item.schema.ParseValue((item.value).ToString()),
+                                            Value = item.value == null ? "" : item.schema.ParseValue(item.value.ToString()),
                                         }, transaction);
                                     }
 
@@ -786,7 +794,7 @@ namespace IxlaVo.AspNetCore.Services.DContent
                                         var content = db.Query<Content>("SELECT * FROM Contents WHERE ContentTypeId = @contentType AND Slug = @slug", new { contentType = ct.Id, slug = c_slug }, transaction).SingleOrDefault();
                                         if (content == null)
                                         {
-                                            var sql = $"INSERT INTO Contents (Slug, ContentTypeId, Description, Enabled, Tags, Seo) VALUES (@slug, @contentTypeId, @description, @enabled, @tags, @seo); SELECT * FROM Contents WHERE Id = LAST_INSERT_ID()";
+                                            var sql = "INSERT INTO Contents (Slug, ContentTypeId, Description, Enabled, Tags, Seo) VALUES (@slug, @contentTypeId, @description, @enabled, @tags, @seo); SELECT * FROM Contents WHERE Id = LAST_INSERT_ID()";
                                             content = db.Query<Content>(sql, new { slug = c_slug, contentTypeId = ct.Id, description = "", enabled = true, tags = tags ?? "", seo = "" }, transaction).SingleOrDefault();
                                         }
 
@@ -798,7 +806,7 @@ namespace IxlaVo.AspNetCore.Services.DContent
 
                                         db.Execute("DELETE FROM Elements WHERE ContentId = @contentId AND Lang = @lang", new { contentId = content.Id, lang = CurrentLanguage }, transaction);
 
-                                        var sqlElement = $"INSERT INTO Elements (SchemaId, ContentId, Lang, Value) VALUES (@SchemaId, @ContentId, @Lang, @Value);";
+                                        var sqlElement = "INSERT INTO Elements (SchemaId, ContentId, Lang, Value) VALUES (@SchemaId, @ContentId, @Lang, @Value);";
                                         foreach (var item in result_q)
                                         {
                                             db.Execute(sqlElement, new
@@ -806,7 +814,7 @@ namespace IxlaVo.AspNetCore.Services.DContent
                                                 SchemaId = item.schema.Id,
                                                 ContentId = content.Id,
                                                 Lang = CurrentLanguage,
-                                                Value = item.value == null ? "" : item.schema.ParseValue((item.value).ToString()),
+                                                Value = item.value == null ? "" : item.schema.ParseValue(item.value.ToString()),
                                             }, transaction);
                                         }
                                     }

@@ -15,7 +15,7 @@ namespace IxlaVo.AspNetCore.Services.DContent.Rules
         {
             if (FieldExists(jObject, "Type", JTokenType.Integer))
             {
-                FilterType type = (FilterType) (int) jObject.GetValue("Type").Value<long>();
+                FilterType type = (FilterType)jObject.GetValue("Type").Value<long>();
 
                 BaseRule baseRule = _rulesFactory.Create(type.ToString());
                 baseRule.FilterField = jObject["FilterField"].Value<string>();
