@@ -48,15 +48,15 @@ namespace IxlaVo.AspNetCore.Services.Backup
         private string TargetSeafileDir(string path)
         {
             var d = new StringBuilder();
-            var te = path.Split('/').Where(x=>!string.IsNullOrEmpty(x)).ToArray();
-            for (int i = 0; i < te.Length - 1; i++) d.AppendFormat("/{0}", te.ElementAt(i));
+            var segments = path.Split('/').Where(x=>!string.IsNullOrEmpty(x)).ToArray();
+            for (int i = 0; i < segments.Length - 1; i++) d.AppendFormat("/{0}", segments.ElementAt(i));
             return d.ToString();
         }
 
         private async Task<bool> Upload(SeafSession session, SeafLibrary lib, string path, bool replace = false)
         {
-            var te = path.Split('/');
-            var filename = te.Last();
+            var segments = path.Split('/');
+            var filename = segments.Last();
             var targetdir = TargetSeafileDir(path);
             try {
                     // Any existing file with the same name is removed first so the upload does not

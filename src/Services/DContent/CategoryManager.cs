@@ -241,11 +241,11 @@ namespace IxlaVo.AspNetCore.Services.DContent
                 {
                     try
                     {
-                        long priority0 = item.Priority;
-                        string sql = priority0 > priority
+                        long oldPriority = item.Priority;
+                        string sql = oldPriority > priority
                             ? "UPDATE ContentInCategories SET Priority=Priority+1 WHERE CategoryId={0} AND Priority >= {1} AND Priority < {2};"
                             : "UPDATE ContentInCategories SET Priority=Priority-1 WHERE CategoryId={0} AND Priority <= {1} AND Priority > {2};";
-                        _db.Database.ExecuteSqlRaw(sql, id, priority, priority0);
+                        _db.Database.ExecuteSqlRaw(sql, id, priority, oldPriority);
                         item.Priority = priority;
                         _db.Update(item);
                         _db.SaveChanges();
@@ -288,14 +288,14 @@ namespace IxlaVo.AspNetCore.Services.DContent
             item.Title = LocalizedValueHelper.Get(item.Titles, CurrentLanguage);
             item.Slug = model.Slug;
 
-            var old = model.Enabled && !item.Static && item.Filter != null;
+            var rebuild = model.Enabled && !item.Static && item.Filter != null;
 
             item.Enabled = model.Enabled;
 
             _db.Update(item);
             _db.SaveChanges();
 
-            if(old)
+            if(rebuild)
             {
                 ClearContents(model.Id);
                 AddContents(model.Id, ContentIdsByFilter(model.Id));

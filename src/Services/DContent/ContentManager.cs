@@ -293,18 +293,18 @@ namespace IxlaVo.AspNetCore.Services.DContent
                                                                                   !string.IsNullOrEmpty(x.Value) && x.SchemaId == schemaId).ToList())
             {
                 var target = _db.Elements.Include(s => s.Content).FirstOrDefault(x => x.SchemaId == schemaId && x.Lang == targetLanguage && x.ContentId == source.ContentId);
-                Element result_el = null;
+                Element copied = null;
                 if (target == null)
                 {
                     var sourceContent = _db.Contents.FirstOrDefault(x => x.Id == source.ContentId);
                     if (sourceContent != null)
-                        result_el = AddOrUpdateElementByLanguage(sourceContent, source.Schema, source.Value, targetLanguage);
+                        copied = AddOrUpdateElementByLanguage(sourceContent, source.Schema, source.Value, targetLanguage);
                 } else if (string.IsNullOrEmpty(target.Value))
                 {
-                    result_el = AddOrUpdateElementByLanguage(target.Content, source.Schema, source.Value, targetLanguage);
+                    copied = AddOrUpdateElementByLanguage(target.Content, source.Schema, source.Value, targetLanguage);
                 }
 
-                result += (result_el == null) ? 0 : 1;
+                result += (copied == null) ? 0 : 1;
             }
             return result;
         }
@@ -714,31 +714,31 @@ namespace IxlaVo.AspNetCore.Services.DContent
                     var ct = db.Query<ContentType>("SELECT * FROM ContentTypes WHERE Slug = @slug", new { slug = attr.Slug }).SingleOrDefault();
                     if (ct != null)
                     {
-                        var c_slug = type.GetType().GetProperty("Slug")?.GetValue(type);
+                        var contentSlug = type.GetType().GetProperty("Slug")?.GetValue(type);
                         var tags = type.GetType().GetProperty("Tags")?.GetValue(type);
-                        if (c_slug != null)
+                        if (contentSlug != null)
                         {
                             using (var transaction = db.BeginTransaction())
                             {
                                 try
                                 {
-                                    var content = db.Query<Content>("SELECT * FROM Contents WHERE ContentTypeId = @contentType AND Slug = @slug", new { contentType = ct.Id, slug = c_slug }, transaction).SingleOrDefault();
+                                    var content = db.Query<Content>("SELECT * FROM Contents WHERE ContentTypeId = @contentType AND Slug = @slug", new { contentType = ct.Id, slug = contentSlug }, transaction).SingleOrDefault();
                                     if(content == null)
                                     {
                                         var sql = "INSERT INTO Contents (Slug, ContentTypeId, Description, Enabled, Tags, Seo) VALUES (@slug, @contentTypeId, @description, @enabled, @tags, @seo); SELECT * FROM Contents WHERE Id = LAST_INSERT_ID()";
-                                        content = db.Query<Content>(sql, new { slug = c_slug, contentTypeId = ct.Id, description = "", enabled = true, tags = tags ?? "", seo = "" }, transaction).SingleOrDefault();                                        
+                                        content = db.Query<Content>(sql, new { slug = contentSlug, contentTypeId = ct.Id, description = "", enabled = true, tags = tags ?? "", seo = "" }, transaction).SingleOrDefault();                                        
                                     }                                                                        
                                     
                                     var properties = type.GetType().GetProperties().Where(x => x.IsDefined(typeof(Field), false));
 
                                     var schemas = db.Query<Schema>("SELECT * FROM `Schemas` WHERE ContentTypeId = @contentType", new { contentType = ct.Id }, transaction);
 
-                                    var result_q = properties.Join(schemas, p => p.GetCustomAttribute<Field>().Slug.ToLower(), s => s.Slug.ToLower(), (p, s) => new { value = p.GetValue(type), schema = s, fieldType = p.GetCustomAttribute<Field>().Type });
+                                    var fields = properties.Join(schemas, p => p.GetCustomAttribute<Field>().Slug.ToLower(), s => s.Slug.ToLower(), (p, s) => new { value = p.GetValue(type), schema = s, fieldType = p.GetCustomAttribute<Field>().Type });
 
                                     db.Execute("DELETE FROM Elements WHERE ContentId = @contentId AND Lang = @lang", new { contentId = content.Id, lang = CurrentLanguage }, transaction);
 
                                     var sqlElement = "INSERT INTO Elements (SchemaId, ContentId, Lang, Value) VALUES (@SchemaId, @ContentId, @Lang, @Value);";
-                                    foreach (var item in result_q)
+                                    foreach (var item in fields)
                                     {
                                         db.Execute(sqlElement, new
                                         {
@@ -787,27 +787,27 @@ namespace IxlaVo.AspNetCore.Services.DContent
                             {
                                 foreach (var type in types)
                                 {
-                                    var c_slug = type.GetType().GetProperty("Slug")?.GetValue(type);
+                                    var contentSlug = type.GetType().GetProperty("Slug")?.GetValue(type);
                                     var tags = type.GetType().GetProperty("Tags")?.GetValue(type);
-                                    if (c_slug != null)
+                                    if (contentSlug != null)
                                     {
-                                        var content = db.Query<Content>("SELECT * FROM Contents WHERE ContentTypeId = @contentType AND Slug = @slug", new { contentType = ct.Id, slug = c_slug }, transaction).SingleOrDefault();
+                                        var content = db.Query<Content>("SELECT * FROM Contents WHERE ContentTypeId = @contentType AND Slug = @slug", new { contentType = ct.Id, slug = contentSlug }, transaction).SingleOrDefault();
                                         if (content == null)
                                         {
                                             var sql = "INSERT INTO Contents (Slug, ContentTypeId, Description, Enabled, Tags, Seo) VALUES (@slug, @contentTypeId, @description, @enabled, @tags, @seo); SELECT * FROM Contents WHERE Id = LAST_INSERT_ID()";
-                                            content = db.Query<Content>(sql, new { slug = c_slug, contentTypeId = ct.Id, description = "", enabled = true, tags = tags ?? "", seo = "" }, transaction).SingleOrDefault();
+                                            content = db.Query<Content>(sql, new { slug = contentSlug, contentTypeId = ct.Id, description = "", enabled = true, tags = tags ?? "", seo = "" }, transaction).SingleOrDefault();
                                         }
 
                                         var properties = type.GetType().GetProperties().Where(x => x.IsDefined(typeof(Field), false));
 
                                         var schemas = db.Query<Schema>("SELECT * FROM `Schemas` WHERE ContentTypeId = @contentType", new { contentType = ct.Id }, transaction);
 
-                                        var result_q = properties.Join(schemas, p => p.GetCustomAttribute<Field>().Slug.ToLower(), s => s.Slug.ToLower(), (p, s) => new { value = p.GetValue(type), schema = s, fieldType = p.GetCustomAttribute<Field>().Type });
+                                        var fields = properties.Join(schemas, p => p.GetCustomAttribute<Field>().Slug.ToLower(), s => s.Slug.ToLower(), (p, s) => new { value = p.GetValue(type), schema = s, fieldType = p.GetCustomAttribute<Field>().Type });
 
                                         db.Execute("DELETE FROM Elements WHERE ContentId = @contentId AND Lang = @lang", new { contentId = content.Id, lang = CurrentLanguage }, transaction);
 
                                         var sqlElement = "INSERT INTO Elements (SchemaId, ContentId, Lang, Value) VALUES (@SchemaId, @ContentId, @Lang, @Value);";
-                                        foreach (var item in result_q)
+                                        foreach (var item in fields)
                                         {
                                             db.Execute(sqlElement, new
                                             {

@@ -102,36 +102,36 @@ namespace IxlaVo.AspNetCore.Services.Images
             var dir = Path.Combine(StoragePath, path);
             if (Directory.Exists(dir))
             {
-                var sIzes = Directory.EnumerateFiles(dir, "*.webp").Select(s => int.Parse(Path.GetFileNameWithoutExtension(s))).OrderBy(x => x).ToList();
+                var sizes = Directory.EnumerateFiles(dir, "*.webp").Select(s => int.Parse(Path.GetFileNameWithoutExtension(s))).OrderBy(x => x).ToList();
                 var backgroundSets = new Dictionary<int, string>();
-                for (var x = 0; x < sIzes.Count(); x++)
+                for (var x = 0; x < sizes.Count(); x++)
                 {
-                    var relativePath = $"/{_config.Storage}/{path}/{sIzes.ElementAt(x)}.webp";
+                    var relativePath = $"/{_config.Storage}/{path}/{sizes.ElementAt(x)}.webp";
                     switch (tag)
                     {
                         case "srcset":
                             // Example for widths 320 and 640: "/store/ab/320.webp 320w,
                             // /store/ab/640.webp 640w", with the comma only between entries.
-                            result += $"{relativePath} {sIzes.ElementAt(x)}w";
+                            result += $"{relativePath} {sizes.ElementAt(x)}w";
 
-                            if (x < sIzes.Count() - 1)
+                            if (x < sizes.Count() - 1)
                             {
                                 result += ", ";
                             }
                             break;
 
                         case "backgroundset":
-                            backgroundSets.Add(sIzes.ElementAt(x), relativePath);
+                            backgroundSets.Add(sizes.ElementAt(x), relativePath);
                             // The JSON is written only after the last width, so an empty folder
                             // leaves the result empty.
-                            if (x == sIzes.Count() - 1)
+                            if (x == sizes.Count() - 1)
                             {
                                 result = JsonConvert.SerializeObject(backgroundSets);
                             }
                             break;
 
                         case "picture":
-                            result = $"<source srcset=\"{relativePath}\" media=\"(min-width: {sIzes.ElementAt(x)}px)\">" + result;
+                            result = $"<source srcset=\"{relativePath}\" media=\"(min-width: {sizes.ElementAt(x)}px)\">" + result;
                             break;
                     }
                 }
@@ -159,8 +159,8 @@ namespace IxlaVo.AspNetCore.Services.Images
             // a restart.
             File.WriteAllText(Path.Combine(dest, "source.txt"), path);
             // No upscaling: a 1000 pixel wide source yields widths 960 down to 320 only.
-            var sIzes = Screens.Where(x => x <= size);
-            foreach (var sz in sIzes)
+            var sizes = Screens.Where(x => x <= size);
+            foreach (var sz in sizes)
             {
                 var filename = Path.Combine(dest, $"{sz}.webp");
                 if (File.Exists(filename))
@@ -196,9 +196,9 @@ namespace IxlaVo.AspNetCore.Services.Images
             {
                 if (image != null)
                 {
-                    var tmp = Path.Combine(StoragePath, image.Slug);
-                    if (Directory.Exists(tmp))
-                        Directory.Delete(tmp, true);
+                    var folder = Path.Combine(StoragePath, image.Slug);
+                    if (Directory.Exists(folder))
+                        Directory.Delete(folder, true);
                     _cache.Remove($"{Prefix}{path}");
                     _logger?.LogWarning($"Removed image: {path}");
                     await Task.FromResult(true);
@@ -229,14 +229,14 @@ namespace IxlaVo.AspNetCore.Services.Images
                 }
                 else
                 {
-                    var x = _images.FirstOrDefault(x => x.Path == path);
-                    if (x == null)
+                    var pending = _images.FirstOrDefault(x => x.Path == path);
+                    if (pending == null)
                         _images.Add(new SiteImage { Path = path });
-                    else if (!string.IsNullOrEmpty(x.Slug))
+                    else if (!string.IsNullOrEmpty(pending.Slug))
                     {
-                        _cache.Set($"{Prefix}{path}", x);
-                        _images.Remove(x);
-                        return x;
+                        _cache.Set($"{Prefix}{path}", pending);
+                        _images.Remove(pending);
+                        return pending;
                     }
                 }
             }
@@ -249,28 +249,28 @@ namespace IxlaVo.AspNetCore.Services.Images
         /// </summary>
         public async Task Rebuild()
         {
-            foreach(var x in _images.ToList())
+            foreach(var image in _images.ToList())
             {
-                if(string.IsNullOrEmpty(x.Slug))
+                if(string.IsNullOrEmpty(image.Slug))
                 {
                     // An image that cannot be read is logged and stays pending; the rest go on.
                     try
                     {
-                        var y = await AddOrUpdate(x.Path);
-                        if (y != null)
+                        var built = await AddOrUpdate(image.Path);
+                        if (built != null)
                         {
-                            x.Slug = y.Slug;
-                            x.ImgSrcSet = y.ImgSrcSet;
-                            x.BackgroundSet = y.BackgroundSet;
-                            x.PictureTag = y.PictureTag;
+                            image.Slug = built.Slug;
+                            image.ImgSrcSet = built.ImgSrcSet;
+                            image.BackgroundSet = built.BackgroundSet;
+                            image.PictureTag = built.PictureTag;
                         }
                     }
                     catch (MagickException e)
                     {
-                        _logger?.LogError($"Can't build image {x.Path}: {e.Message}");
+                        _logger?.LogError($"Can't build image {image.Path}: {e.Message}");
                     }
                 }
-                _logger?.LogWarning($"Update image: {x.Path} to folder {x.Slug}");
+                _logger?.LogWarning($"Update image: {image.Path} to folder {image.Slug}");
             }
             await Task.FromResult(true);
         }

@@ -123,11 +123,11 @@ namespace IxlaVo.AspNetCore.Services.Localizer
             if (culture == null)
                 return new List<Resource>().AsQueryable();
             var list = GetKeys();
-            var fff = from k in list
+            var resources = from k in list
                         join grp in _db.Resources.Where(x => x.CultureId == culture.Id) on k equals grp.Key into grpOut
                         from g in grpOut.DefaultIfEmpty()
                         select (new Resource { Id = g == null ? 0 : g.Id, CultureId = culture.Id, Key = k, Value = g == null ? string.Empty : g.Value });
-            return fff;
+            return resources;
         }
 
         /// <summary>
@@ -200,14 +200,14 @@ namespace IxlaVo.AspNetCore.Services.Localizer
                     // If the language has no culture row, the exception this causes is caught
                     // below and nothing is imported.
                     var culture = _db.Cultures.FirstOrDefault(x => x.Name == Lang);
-                    var fff = from d in data
+                    var matches = from d in data
                               join grp in _db.Resources.Where(x => x.CultureId == culture.Id) on d.Key equals grp.Key into grpOut
                               from g in grpOut.DefaultIfEmpty()
                               select new { d, g, exists = g != null };
 
                     // The join is materialized first, so SaveChanges never runs while the query is
                     // still being read.
-                    foreach (var item in fff.ToList())
+                    foreach (var item in matches.ToList())
                     {
                         if (!item.exists)
                         {

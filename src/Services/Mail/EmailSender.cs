@@ -45,44 +45,44 @@ namespace IxlaVo.AspNetCore.Services.Mail
 
         public void SendEmail(MailConfiguration mailbox, string targetEmail, string subject, string message, string[] attachmentFiles = null, DateTime? dateToSend = null)
         {
-            var mm = new MimeMessage();
-            mm.From.Add(MailboxAddress.Parse(mailbox.MailFrom));
-            mm.To.Add(MailboxAddress.Parse(targetEmail));
+            var mimeMessage = new MimeMessage();
+            mimeMessage.From.Add(MailboxAddress.Parse(mailbox.MailFrom));
+            mimeMessage.To.Add(MailboxAddress.Parse(targetEmail));
 
-            var bb = new BodyBuilder();
-            bb.HtmlBody = message;
+            var builder = new BodyBuilder();
+            builder.HtmlBody = message;
 
             // A null array means no attachments; each entry is a file path read when it is added.
             if (attachmentFiles != null)
                 foreach (var file in attachmentFiles)
-                    bb.Attachments.Add(file);
+                    builder.Attachments.Add(file);
 
-            mm.Body = bb.ToMessageBody();
+            mimeMessage.Body = builder.ToMessageBody();
 
-            mm.Subject = subject;
+            mimeMessage.Subject = subject;
 
-            Store(mailbox, mm, dateToSend);
+            Store(mailbox, mimeMessage, dateToSend);
         }
 
         public void SendEmail(MailConfiguration mailbox, string[] targetEmails, string subject, string message, string[] attachmentFiles = null, DateTime? dateToSend = null)
         {
-            var mm = new MimeMessage();
-            mm.From.Add(MailboxAddress.Parse(mailbox.MailFrom));
+            var mimeMessage = new MimeMessage();
+            mimeMessage.From.Add(MailboxAddress.Parse(mailbox.MailFrom));
             foreach (var email in targetEmails)
-                mm.To.Add(MailboxAddress.Parse(email));
+                mimeMessage.To.Add(MailboxAddress.Parse(email));
 
-            var bb = new BodyBuilder();
-            bb.HtmlBody = message;
+            var builder = new BodyBuilder();
+            builder.HtmlBody = message;
 
             if (attachmentFiles != null)
                 foreach (var file in attachmentFiles)
-                    bb.Attachments.Add(file);
+                    builder.Attachments.Add(file);
 
-            mm.Body = bb.ToMessageBody();
+            mimeMessage.Body = builder.ToMessageBody();
 
-            mm.Subject = subject;
+            mimeMessage.Subject = subject;
 
-            Store(mailbox, mm, dateToSend);
+            Store(mailbox, mimeMessage, dateToSend);
         }
 
         public void Enable(int seconds, string emlfolder)

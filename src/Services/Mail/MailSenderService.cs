@@ -37,17 +37,17 @@ namespace IxlaVo.AspNetCore.Services.Mail
                 _mailConfiguration = scope.ServiceProvider.GetService<IOptions<MailConfiguration>>().Value;
 
 
-                var msc = _keys.GetValue<MailSenderConfig>("mailsender");
+                var config = _keys.GetValue<MailSenderConfig>("mailsender");
                 // With no stored config, defaults are seeded: folder "eml", enabled, 60 seconds.
-                if (msc == null)
+                if (config == null)
                 {
-                    msc = MailSenderConfig.Default;
-                    _keys.AddOrUpdate<MailSenderConfig>("mailsender", msc);
+                    config = MailSenderConfig.Default;
+                    _keys.AddOrUpdate<MailSenderConfig>("mailsender", config);
                 }
 
-                if (msc.Enabled)
+                if (config.Enabled)
                 {
-                    var directory = new DirectoryInfo(Path.Combine(_env.ContentRootPath, msc.QueuePath));
+                    var directory = new DirectoryInfo(Path.Combine(_env.ContentRootPath, config.QueuePath));
 
                     // No folder means nothing has been queued yet.
                     if (directory.Exists)
@@ -87,20 +87,20 @@ namespace IxlaVo.AspNetCore.Services.Mail
             // A new connection is opened for each message.
             using (var smtp = new SmtpClient())
             {
-                var so = SecureSocketOptions.Auto;
+                var socketOptions = SecureSocketOptions.Auto;
 
                 // Port picks the TLS mode: 465 uses TLS from connect, 587 requires STARTTLS, other
                 // ports let MailKit decide.
                 switch (mailbox.Port)
                 {
                     case 25:
-                        so = SecureSocketOptions.Auto;
+                        socketOptions = SecureSocketOptions.Auto;
                         break;
                     case 587:
-                        so = SecureSocketOptions.StartTls;
+                        socketOptions = SecureSocketOptions.StartTls;
                         break;
                     case 465:
-                        so = SecureSocketOptions.SslOnConnect;
+                        socketOptions = SecureSocketOptions.SslOnConnect;
                         smtp.SslProtocols = System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12;
                         break;
                 }
@@ -109,7 +109,7 @@ namespace IxlaVo.AspNetCore.Services.Mail
                 // OAuth token.
                 smtp.AuthenticationMechanisms.Remove("XOAUTH2");
 
-                await smtp.ConnectAsync(mailbox.SmtpServer, mailbox.Port, so);
+                await smtp.ConnectAsync(mailbox.SmtpServer, mailbox.Port, socketOptions);
                 await smtp.AuthenticateAsync(mailbox.Login, mailbox.Password);
 
                 await smtp.SendAsync(msg);

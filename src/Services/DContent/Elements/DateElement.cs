@@ -54,7 +54,7 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
         
         public override bool Validate()
         {
-            if (!string.IsNullOrEmpty(Value) && !DateTime.TryParse(Value, out DateTime v1))
+            if (!string.IsNullOrEmpty(Value) && !DateTime.TryParse(Value, out _))
             {
                 ValidationMessage = Localizer["Invalid value"];
                 return false;
@@ -68,11 +68,11 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
                     valid = false;
                     ValidationMessage = Localizer["Required"];
                 }
-                else if(arg.Name == "min-date" && !string.IsNullOrEmpty(Value) && !string.IsNullOrEmpty(arg.Value) && DateTime.TryParse(arg.Value, out DateTime d1))
+                else if(arg.Name == "min-date" && !string.IsNullOrEmpty(Value) && !string.IsNullOrEmpty(arg.Value) && DateTime.TryParse(arg.Value, out DateTime minDate))
                 {
-                    if(DateTime.TryParse(Value, out DateTime d2))
+                    if(DateTime.TryParse(Value, out DateTime date))
                     {
-                        if (d2 < d1)
+                        if (date < minDate)
                         {
                             valid = false;
                             ValidationMessage = Localizer["Date too low"];
@@ -84,11 +84,11 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
                         ValidationMessage = Localizer["Invalid value"];
                     }
                 }
-                else if (arg.Name == "max-date" && !string.IsNullOrEmpty(Value) && !string.IsNullOrEmpty(arg.Value) && DateTime.TryParse(arg.Value, out DateTime d3))
+                else if (arg.Name == "max-date" && !string.IsNullOrEmpty(Value) && !string.IsNullOrEmpty(arg.Value) && DateTime.TryParse(arg.Value, out DateTime maxDate))
                 {
-                    if(DateTime.TryParse(Value, out DateTime d4))
+                    if(DateTime.TryParse(Value, out DateTime date))
                     {
-                        if (d4 > d3)
+                        if (date > maxDate)
                         {
                             valid = false;
                             ValidationMessage = Localizer["Date too high"];

@@ -67,13 +67,13 @@ namespace IxlaVo.AspNetCore.Services.DContent.Elements
 
                         break;
                     case "max-length":
-                        if (string.IsNullOrEmpty(arg.Value) || !int.TryParse(arg.Value, out var maxLenght))
+                        if (string.IsNullOrEmpty(arg.Value) || !int.TryParse(arg.Value, out var maxLength))
                         {
                             continue;
                         }
 
                         // Length counts UTF-16 code units, so one emoji counts as 2.
-                        if (Value?.Length > maxLenght)
+                        if (Value?.Length > maxLength)
                         {
                             result = false;
                             ValidationMessage = Localizer["String too long"];
