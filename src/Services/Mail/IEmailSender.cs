@@ -13,10 +13,10 @@ namespace IxlaVo.AspNetCore.Services.Mail
         /// A null dateToSend leaves the send time unset; attachments are optional.
         /// </summary>
         void SendEmail(MailConfiguration mailbox, string targetEmail, string subject, string message
-            , string[] attachmentFiles = null, DateTime? dateToSend = default(DateTime?));
+            , string[] attachmentFiles = null, DateTime? dateToSend = null);
 
         void SendEmail(MailConfiguration mailbox, string[] targetEmail, string subject, string message
-            , string[] attachmentFiles = null, DateTime? dateToSend = default(DateTime?));
+            , string[] attachmentFiles = null, DateTime? dateToSend = null);
 
         /// <summary>
         /// seconds and emlfolder are the parameters given when enabling sending.
