@@ -53,7 +53,7 @@ namespace IxlaVo.AspNetCore.Services.DContent
                         filter += " ) ";
                         if ( !string.IsNullOrEmpty(filterGroup.Comparer) && FilterGroups.Skip(index+1).Any(x => x.FilterRules.Count > 0) )
                         {
-                            filter += LogicalOperator(filterGroup.Comparer)+" ";
+                            filter += FilterGroup.LogicalOperator(filterGroup.Comparer)+" ";
                         }
                     }
                     index++;
@@ -61,22 +61,6 @@ namespace IxlaVo.AspNetCore.Services.DContent
                 filter += " ) ";
             }
             return filter;
-        }
-
-        private static string LogicalOperator(string comparer)
-        {
-            var op = comparer.Trim().ToUpperInvariant();
-            switch (op)
-            {
-                case "AND":
-                case "OR":
-                case "XOR":
-                case "&&":
-                case "||":
-                    return op;
-                default:
-                    throw new ArgumentException($"Unsupported comparer '{comparer}'.", nameof(comparer));
-            }
         }
 
         public string GroupConcatSQL()
